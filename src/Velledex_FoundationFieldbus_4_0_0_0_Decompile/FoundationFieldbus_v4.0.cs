@@ -1,0 +1,1303 @@
+using Microsoft.Win32;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.ServiceProcess;
+using System.Text;
+using System.Windows.Forms;
+
+namespace Velledex.FoundationFieldbus
+{
+    public abstract class Node
+    {
+        private string m_name;
+        private Node m_parent;
+        private Collection<Node> m_chidrenList;
+        private ReadOnlyCollection<Node> m_chidren;
+
+		private object SyncRoot = new object();
+
+        protected Node(string name) : this(name, null)
+        {
+        }
+
+        protected Node(string name, Node parent) : this(name, parent, true)
+        {
+        }
+
+        protected Node(string name, Node parent, bool hasChild)
+        {
+            m_name = name;
+            m_parent = parent;
+            if (hasChild)
+            {
+                m_chidrenList = new Collection<Node>();
+                m_chidren = new ReadOnlyCollection<Node>(m_chidrenList);
+            }
+        }
+
+        public virtual string Name
+        {
+            get
+            {
+                if (m_name.Length == 0)
+                {
+                    if (this is Device)
+                    {
+                        return "--- NO TAG ---";
+                    }
+                    if (this is Block)
+                    {
+                        Block _this = this as Block;
+                        return ("--- NO TAG ---(" + _this.DirectoryIndex + ")");
+                    }
+                }
+                return m_name.TrimEnd(new char[0]);
+            }
+            set
+            {
+                if (value == null)
+                {
+                    throw new ArgumentNullException("Name");
+                }
+
+			    Device dev = this as Device;
+                Block blg = this as Block;
+					
+				lock (SyncRoot)
+				{
+					if ((dev == null) && (blg == null))
+					{
+						throw new NotSupportedException(string.Format("Can not set this node {0} name.", Name));
+					}                
+	                if (Name.Equals(value))
+                    {
+                        return;
+                    }
+                    if (dev != null)
+                    {
+                        dev.SetPdTag(value);
+                    }
+                    else if (blg != null)
+                    {
+                        if (!Utilities.IsValidTagName(value))
+                        {
+                            throw new ArgumentException(string.Format("Invalid character(s) in the new name {0}.", value));
+                        }
+                        Segment i = (Segment) GetAncestor(typeof(Segment));
+                        if (i == null)
+                        {
+                            throw new FieldbusException(string.Format("Failed to find this node {0} ancestor segment.", Name));
+                        }
+                        if (!i.CanSetNetworkParameters())
+                        {
+                            throw new NotSupportedException(string.Format("Block {0} is not belong to a local host, or ancestor Segment is not a LAS.", Name));
+                        }                     
+                        Block item = (Block)Parent.GetChild(value);
+                        if (item != null)
+                        {
+                            Collection<Node> list = new Collection<Node>();
+                            list.Add(item);
+                            FieldbusDuplicateNameException ex = new FieldbusDuplicateNameException(string.Format("{0} is already in use in a Block.", value));
+                            ex.SetDuplicatesList(list);
+                            throw ex;
+                        }
+                        value = value.PadRight(0x20);
+                        byte[] array = Encoding.UTF8.GetBytes(value);
+                        blg.Write(0, 1, array);
+                        m_name = value;
+                    }
+				}             
+            }
+        }
+
+        public Node Parent
+        {
+            get
+            {
+                return m_parent;
+            }
+        }
+
+        public virtual ReadOnlyCollection<Node> Children
+        {
+            get
+            {
+                return m_chidren;
+            }
+        }
+
+        protected Collection<Node> ChildrenList
+        {
+            get
+            {
+                return m_chidrenList;
+            }
+        }
+
+        protected void SetName(string name)
+        {
+			lock (SyncRoot)
+			{
+				m_name = name.TrimEnd(new char[0]);            
+			}
+        }
+
+        internal virtual void AddChild(Node childNode)
+        {
+            if (childNode == null)
+            {
+                throw new ArgumentNullException("childNode", "In adding a node child.");
+            }
+            if (m_chidrenList != null)
+            {
+				lock (SyncRoot)
+				{
+                    if (!ContainChild(childNode.Name))
+                    {
+                        m_chidrenList.Add(childNode);
+                    }
+				}
+            }
+            else
+            {
+                throw new NotSupportedException(string.Format("{0} node cannot contain child.", Name));
+            }
+        }
+
+        internal Node RemoveChild(string name)
+        {
+            lock (SyncRoot)
+            {
+                Node child = GetChild(name);
+                if (child != null)
+                {
+                    m_chidrenList.Remove(child);
+                }
+                return child;
+            }
+        }
+
+        internal void RemoveChild(Node child)
+        {
+            lock (SyncRoot)
+            {
+                if ((m_chidrenList != null) && (m_chidrenList.Count > 0))
+                {
+                    string name = child.Name;
+                    m_chidrenList.Remove(child);
+                }  
+            }
+        }
+
+        internal Node[] GetChildren()
+        {
+            Node[] array = null;
+			lock (SyncRoot)
+            {
+                if ((m_chidrenList != null) && (m_chidrenList.Count > 0))
+                {
+                    array = new Node[m_chidrenList.Count];
+                    m_chidrenList.CopyTo(array, 0);
+                }
+            }
+            return array;
+        }
+
+        internal virtual void RemoveAllChildren()
+        {
+            lock (SyncRoot)
+            {
+                if (m_chidrenList != null)
+                {
+                    Node[] children = GetChildren();
+                    if (children != null)
+                    {
+                        for (int i = 0; i < children.Length; i++)
+                        {
+                            children[i].RemoveAllChildren();
+                        }
+                        m_chidrenList.Clear();
+                    }
+                }
+            }
+        }
+
+        protected bool ContainChild(string name)
+        {
+            lock (SyncRoot)
+			{
+                if (GetChild(name) != null)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public Node GetChild(string name)
+        {
+			lock (SyncRoot)
+			{
+                Node[] children = GetChildren();
+                if (children != null)
+                {
+                    for (int i = 0; i < children.Length; i++)
+                    {
+                        if (children[i].Name.Equals(name))
+                        {
+                            return children[i];
+                        }
+                    }
+                }
+			}
+            return null;
+        }
+
+        public byte[] ReadFromIndex(int index)
+        {
+            byte[] buffer = null;
+            long ticks = DateTime.Now.Ticks;
+            long num2;
+			lock (SyncRoot)
+			{
+                Vfd item = this as Vfd;
+                if ((item == null) && (((this is Block) || (this is Parameter)) || ((this is ParameterArray) || (this is ParameterRecord) || (this is ParameterVariableList))))
+                {
+                    item = (Vfd) GetAncestor(typeof(Vfd));
+                    if (item == null)
+                    {
+                        throw new FieldbusInvalidNodeException(string.Format("Cannot find the {0} related Vfd in reading from Index.", Name));
+                    }
+                }
+                if ((item != null) && item.Open())
+                {
+                    try
+                    {
+                        buffer = item.Read((uint) index);
+                    }
+                    finally
+                    {
+                        if (item.IsMib)
+                        {
+                            item.Close();
+                        }
+                    }
+                }
+			}
+            num2 = (DateTime.Now.Ticks - ticks) / ((long) 0x2710L);
+            Logger.LogMsg(LogLevel.Info, "Node Read Index: " + index + " processing time: " + num2 + " ms.");
+            return buffer;
+        }
+
+        public byte[] ReadFromIndex(int index, int subIndex)
+        {
+            byte[] buffer = null;
+            long ticks = DateTime.Now.Ticks;
+            long num2;
+			lock (SyncRoot)
+			{
+                Vfd item = this as Vfd;
+                if ((item == null) && (((this is Block) || (this is Parameter)) || ((this is ParameterArray) || (this is ParameterRecord) || (this is ParameterVariableList))))
+                {
+                    item = (Vfd) GetAncestor(typeof(Vfd));
+                    if (item == null)
+                    {
+                        throw new FieldbusInvalidNodeException(string.Format("Cannot find the {0} related Vfd in reading from Index.", Name));
+                    }
+                }
+                if ((item != null) && item.Open())
+                {
+                    try
+                    {
+                        buffer = item.Read((uint) index, (uint) subIndex);
+                    }
+                    finally
+                    {
+                        if (item.IsMib)
+                        {
+                            item.Close();
+                        }
+                    }
+                }
+			}
+            num2 = (DateTime.Now.Ticks - ticks) / ((long) 0x2710L);
+            Logger.LogMsg(LogLevel.Info, "Node Read Index: " + index + " subIndex: " + subIndex + " processing time: " + num2 + " ms.");
+            return buffer;
+        }
+
+        public void WriteToIndex(int index, byte[] value)
+        {
+            if (value == null)
+            {
+                throw new ArgumentException("Array value cannot be null.");
+            }
+            if (value.Length > 0x7a)
+            {
+                string[] args = new string[] { Name, index.ToString(), 0x7a.ToString() };
+                throw new NotSupportedException(string.Format("Invalid data size in writing to Index for {0}, index: {1}, array size is larger than {2}.", args));
+            }
+            long ticks = DateTime.Now.Ticks;
+			lock (SyncRoot)
+			{
+                Vfd item = this as Vfd;
+                if ((item == null) && (((this is Block) || (this is Parameter)) || ((this is ParameterArray) || (this is ParameterRecord) || (this is ParameterVariableList))))
+                {
+                    item = (Vfd) GetAncestor(typeof(Vfd));
+                    if (item == null)
+                    {
+                        throw new FieldbusInvalidNodeException(string.Format("Cannot find the {0} related Vfd in writing to Index.", Name));
+                    }
+                }
+                if ((item != null) && item.Open())
+                {
+                    try
+                    {
+                        item.Write((uint) index, value);
+                    }
+                    finally
+                    {
+                        if (item.IsMib)
+                        {
+                            item.Close();
+                        }
+                    }
+                }
+			}
+            long num2 = (DateTime.Now.Ticks - ticks) / ((long) 0x2710L);
+            Logger.LogMsg(LogLevel.Info, "Node Write Index: " + index + " processing time: " + num2 + " ms.");
+        }
+
+        public void WriteToIndex(int index, int subIndex, byte[] value)
+        {
+            if (value == null)
+            {
+                throw new ArgumentException("Array value cannot be null.");
+            }
+            if (value.Length > 0x7a)
+            {
+                string[] args = new string[] { Name, index.ToString(), 0x7a.ToString() };
+                throw new NotSupportedException(string.Format("Invalid data size in writing to Index for {0}, index: {1}, array size is larger than {2}.", args));
+            }
+            long ticks = DateTime.Now.Ticks;
+			lock (SyncRoot)
+			{
+                Vfd item = this as Vfd;
+                if ((item == null) && (((this is Block) || (this is Parameter)) || ((this is ParameterArray) || (this is ParameterRecord) || (this is ParameterVariableList))))
+                {
+                    item = (Vfd) GetAncestor(typeof(Vfd));
+                    if (item == null)
+                    {
+                        throw new FieldbusInvalidNodeException(string.Format("Cannot find the {0} related Vfd in writing to Index.", Name));
+                    }
+                }
+                if ((item != null) && item.Open())
+                {
+                    try
+                    {
+                        item.Write((uint) index, (uint) subIndex, value);
+                    }
+                    finally
+                    {
+                        if (item.IsMib)
+                        {
+                            item.Close();
+                        }
+                    }
+                }
+			}
+            long num2 = (DateTime.Now.Ticks - ticks) / ((long) 0x2710L);
+            Logger.LogMsg(LogLevel.Info, "Node Write Index: " + index + " subIndex: " + subIndex + " processing time: " + num2 + " ms.");
+        }
+
+        public Device FindDevice(string name)
+        {
+            if (name == null)
+            {
+                throw new ArgumentNullException();
+            }
+            name = name.TrimEnd(new char[0]);
+            if (name.Length == 0)
+            {
+                throw new ArgumentException("Name cannot be an empty string in finding device.");
+            }
+            Collection<Node> list = new Collection<Node>();
+            Node[] array = null;
+
+			lock (SyncRoot)
+			{
+                Fieldbus fieldbus = this as Fieldbus;
+                Host host = this as Host;
+                Segment segment = this as Segment;
+                if ((fieldbus == null) && (host == null) && (segment == null))
+                {
+                    throw new NotSupportedException("Cannot find a device by name from Device level and lower.");
+                }
+                if (segment != null)
+                {
+                    return (Device) GetChild(name);
+                }
+                if (fieldbus != null)
+                {
+                    Node[] children = GetChildren();
+                    if (children != null)
+                    {
+                        for (int i = 0; i < children.Length; i++)
+                        {
+                            array = children[i].GetChildren();
+                            if (array != null)
+                            {
+                                for (int j = 0; j < array.Length; j++)
+                                {
+                                    Node node = array[j].GetChild(name);
+                                    if (node != null)
+                                    {
+                                        list.Add(node);
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                else if (host != null)
+                {
+                    array = GetChildren();
+                    if (array != null)
+                    {
+                        for (int k = 0; k < array.Length; k++)
+                        {
+                            Device device = (Device)array[k].GetChild(name);
+                            if (device != null)
+                            {
+                                list.Add(device);
+                            }
+                        }
+                    }
+                }
+                int count = list.Count;
+                if (count == 1)
+                {
+                    return (Device) list[0];
+                }
+                if (count > 1)
+                {
+                    FieldbusDuplicateNameException exception = new FieldbusDuplicateNameException(string.Format("There is more than one Device named {0} below this node in finding device.", name));
+                    exception.SetDuplicatesList(list);
+                    throw exception;
+                }
+			}
+            return null;
+        }
+
+        public Device FindDeviceById(string id)
+        {
+            if (id == null)
+            {
+                throw new ArgumentException("Id string cannot be null in finding device by ID.");
+            }
+            id = id.Trim();
+            if (id.Length == 0)
+            {
+                throw new ArgumentException("Id string cannot be an empty string in finding device by ID.");
+            }
+            Node[] array = null;
+			lock (SyncRoot)
+			{
+                Fieldbus fieldbus = this as Fieldbus;
+                Host host = this as Host;
+                Segment segment = this as Segment;
+                if ((fieldbus == null) && (host == null) && (segment == null))
+                {
+                    throw new NotSupportedException("Cannot find device by ID from Device level and lower.");
+                }
+                if (segment != null)
+                {
+                    return segment.GetDevice(id);
+                }
+                if (fieldbus != null)
+                {
+                    Node[] children = GetChildren();
+                    if (children != null)
+                    {
+                        for (int i = 0; i < children.Length; i++)
+                        {
+                            array = children[i].GetChildren();
+                            if (array != null)
+                            {
+                                for (int j = 0; j < array.Length; j++)
+                                {
+                                    Device device = ((Segment)array[j]).GetDevice(id);
+                                    if (device != null)
+                                    {
+                                        return device;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                else if (host != null)
+                {
+                    array = GetChildren();
+                    if (array != null)
+                    {
+                        for (int k = 0; k < array.Length; k++)
+                        {
+                            Device device2 = ((Segment)array[k]).GetDevice(id);
+                            if (device2 != null)
+                            {
+                                return device2;
+                            }
+                        }
+                    }
+                }
+			}
+            return null;
+        }
+
+        public Block FindBlock(string name)
+        {
+            if (name == null)
+            {
+                throw new ArgumentException("Name string cannot be null in finding block.");
+            }
+            name = name.TrimEnd(new char[0]);
+            if (name.Length == 0)
+            {
+                throw new ArgumentException("Name string cannot be an empty string in finding block.");
+            }
+            Collection<Node> list = new Collection<Node>();
+            Node[] array = null;
+            Node[] nodeArray3 = null;
+            Node item = null;
+			lock (SyncRoot)
+			{
+                Vfd vfd = this as Vfd;
+                Device device = this as Device;
+                if (((this is Block) || (this is Parameter)) || ((this is ParameterArray) || (this is ParameterRecord) || (this is ParameterVariableList)))
+                {
+                    throw new NotSupportedException("Can not find a block on node from Block level and lower.");
+                }
+                if (vfd != null)
+                {
+                    if (!vfd.IsFbap)
+                    {
+                        throw new NotSupportedException("Can not find a block on a Mib Vfd node.");
+                    }
+                    return (Block) GetChild(name);
+                }
+                if (device != null)
+                {
+                    return FindBlock(device, name);
+                }
+                if (this is Fieldbus)
+                {
+                    Node[] children = GetChildren();
+                    if (children != null)
+                    {
+                        for (int i = 0; i < children.Length; i++)
+                        {
+                            array = children[i].GetChildren();
+                            if (array != null)
+                            {
+                                for (int j = 0; j < array.Length; j++)
+                                {
+                                    nodeArray3 = array[j].GetChildren();
+                                    if (nodeArray3 != null)
+                                    {
+                                        for (int k = 0; k < nodeArray3.Length; k++)
+                                        {
+                                            item = FindBlock((Device)nodeArray3[k], name);
+                                            if (item != null)
+                                            {
+                                                list.Add(item);
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                else if (this is Host)
+                {
+                    array = GetChildren();
+                    if (array != null)
+                    {
+                        for (int m = 0; m < array.Length; m++)
+                        {
+                            nodeArray3 = array[m].GetChildren();
+                            if (nodeArray3 != null)
+                            {
+                                for (int n = 0; n < nodeArray3.Length; n++)
+                                {
+                                    item = FindBlock((Device)nodeArray3[n], name);
+                                    if (item != null)
+                                    {
+                                        list.Add(item);
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                else if (this is Segment)
+                {
+                    nodeArray3 = GetChildren();
+                    if (nodeArray3 != null)
+                    {
+                        for (int num5 = 0; num5 < nodeArray3.Length; num5++)
+                        {
+                            item = FindBlock((Device)nodeArray3[num5], name);
+                            if (item != null)
+                            {
+                                list.Add(item);
+                            }
+                        }
+                    }
+                }
+                int count = list.Count;
+                if (count == 1)
+                {
+                    return (Block) list[0];
+                }
+                if (count > 1)
+                {
+                    FieldbusDuplicateNameException exception = new FieldbusDuplicateNameException(string.Format("There is more than one Block named {0} below this node in finding block.", name));
+                    exception.SetDuplicatesList(list);
+                    throw exception;
+                }
+			}
+            return null;
+        }
+
+        private static Block FindBlock(Device d, string blockName)
+        {
+            if (d == null)
+            {
+                throw new ArgumentException("Device is null in finding block.");
+            }
+            Vfd fbapVfd = d.FbapVfd;
+            if (fbapVfd == null)
+            {
+                throw new FieldbusException("Failed getting the device FB Vfd in finding block.");
+            }
+            if (fbapVfd.Children.Count > 0)
+            {
+                return (Block) fbapVfd.GetChild(blockName);
+            }
+            return null;
+        }
+
+        public Node FindPath(string path)
+        {
+            if (path == null)
+            {
+                throw new ArgumentException("Path string cannot be null in finding path.");
+            }
+            path = path.TrimEnd(new char[0]);
+            if (path.Length == 0)
+            {
+                throw new ArgumentException("Path string cannot be an empty string in finding path.");
+            }
+            Node child = this;
+			lock (SyncRoot)
+			{
+                string[] strArray = path.Split(new char[] { '.' });
+                foreach (string str in strArray)
+                {
+                    child = child.GetChild(str);
+                    if (child == null)
+                    {
+                        break;
+                    }
+                }
+			}
+            return child;
+        }
+
+        public Node GetAncestor(Type ancestorType)
+        {
+            if (Parent == null)
+            {
+                return null;
+            }
+			lock (SyncRoot)
+			{
+                if (Parent.GetType() == ancestorType)
+                {
+                    return Parent;
+                }
+                return Parent.GetAncestor(ancestorType);
+			}
+        }
+
+        public string GetPath()
+        {
+			lock (SyncRoot)
+			{
+                if (this is Fieldbus)
+                {
+                    throw new NotSupportedException("Fieldbus does not have a path.");
+                }
+                if (Parent is Fieldbus)
+                {
+                    return Name;
+                }
+                return (Parent.GetPath() + "." + Name);
+			}
+        }
+
+        public string GetPath(Node ancestor)
+        {
+            if (ancestor == null)
+            {
+                throw new ArgumentNullException("ancestor", "In getting path.");
+            }
+            if (ancestor is Fieldbus)
+            {
+                throw new NotSupportedException("Fieldbus does not have a path.");
+            }
+            return GetPath(ancestor, true);
+        }
+
+        private string GetPath(Node ancestor, bool firstPass)
+        {
+			lock (SyncRoot)
+			{
+                if (Parent.Equals(ancestor))
+                {
+                    if (firstPass)
+                    {
+                        return (Parent.Name + "." + Name);
+                    }
+                    return Parent.Name;
+                }
+                return (Parent.GetPath(ancestor, false) + "." + Name);
+            }
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (obj != null)
+            {
+                Node node = obj as Node;
+                if (node != null)
+                {
+                    return (this == obj);
+                }
+            }
+            return false;
+        }
+
+        public override int GetHashCode()
+        {
+            return Name.GetHashCode();
+        }
+    }
+
+	internal class Od
+	{
+		uint firstIndexSOD;
+		
+		public Od(Byte[] data, bool longFormat)
+		{
+			if (data == null)
+			{
+				throw new ArgumentException("Input array cannot be null in creating a Od.");
+			}     
+
+ 			MemoryStream ms = null;
+			BinaryReader br = null;
+			try
+			{
+				if (longFormat)
+				{
+					ms = new MemoryStream(data, 17, 2);
+				}
+				else
+				{
+					ms = new MemoryStream(data, 9, 2);
+				}
+				br = new BinaryReader(ms);
+				firstIndexSOD = (uint)IPAddress.NetworkToHostOrder((Int16)br.ReadUInt16());
+
+                Cfg770.FirstIndexSOD = firstIndexSOD;
+			}       
+			finally
+			{
+				if(br != null)
+				{
+					br.Close();
+				}
+				if(ms != null)
+				{
+					ms.Close();
+				}
+			}
+		}
+
+        internal uint getFirstIndexSOD()
+        {
+            return firstIndexSOD;
+        }
+    }
+
+    public class Parameter : Node, IFdaParameter
+    {
+        private ParameterType type;
+        private sbyte size;
+        private bool bDynamic;
+        private bool bWriteable;
+        private int index;
+        private int subIndex;
+		
+
+		private object SyncRoot = new object();
+		
+		internal Parameter(Node n, String name, int index, int subIndex, sbyte length, ParameterType type)
+            : base(name, n, false)
+        {
+            this.index = index;
+            this.type = type;
+            size = length;
+            this.subIndex = subIndex;          
+        }
+
+        public override string Name
+        {
+            get
+            {
+                if (base.Name.Length == 0)
+                {
+                    return Enum.GetName(typeof(ParameterType), type);
+                }
+                return base.Name;
+            }
+        }
+
+        int IFdaParameter.Index
+        {
+            get
+            {
+                return index;
+            }
+        }
+
+        public int Index
+        {
+            get
+            {
+                return index;
+            }
+        }
+
+        public int SubIndex
+        {
+            get
+            {
+                return subIndex;
+            }
+        }
+
+        public ParameterType Type
+        {
+            get
+            {
+                return type;
+            }
+        }
+
+        public int Size
+        {
+            get
+            {
+                return (int) size;
+            }
+        }
+
+        int IFdaParameter.Size
+        {
+            get
+            {
+                return (int) size;
+            }
+        }
+
+        public Object ReadValue()
+        {
+            MemoryStream ms = null;
+			BinaryReader br = null;
+			lock (SyncRoot)
+			{
+                Byte[] ba = ReadRawValue();
+                if (ba != null)
+                {
+                    try
+                    {
+                        ms = new MemoryStream(ba);
+                        br = new BinaryReader(ms);
+                        br.BaseStream.Position = 0;
+                        return ReadValue(br);
+                    }
+                    finally
+                    {
+                        if (br != null)
+                        {
+                            br.Close();
+                        }
+                        if (ms != null)
+                        {
+                            ms.Close();
+                        }
+                    }
+                }
+			}
+            return null;
+        }
+
+        internal Object ReadValue(BinaryReader breader)
+        {
+            if (breader == null)
+            {
+                throw new ArgumentNullException("Input value is null in reading a Parameter value.");
+            }
+			lock (SyncRoot)
+			{
+                Byte[] ba = null;
+                if (type == ParameterType.Boolean)
+                {
+                    return (breader.ReadByte() != 0);
+                }
+                else if (type == ParameterType.Integer)
+                {
+                    if (Size == 1)
+                    {
+                        return breader.ReadSByte();
+                    }
+                    else if (Size == 2)
+                    {
+                        return IPAddress.NetworkToHostOrder((Int16)breader.ReadInt16());
+                    }
+                    else if (Size == 4)
+                    {
+                        return IPAddress.NetworkToHostOrder((Int32)breader.ReadInt32());
+                    }
+                    else if (Size == 8)
+                    {
+                        return IPAddress.NetworkToHostOrder((Int64)breader.ReadInt64());
+                    }
+                }
+                else if ((type == ParameterType.Unsigned) || (type == ParameterType.Enumerated) ||
+                    (type == ParameterType.BitEnumerated) || (type == ParameterType.Index))
+                {
+                    if (Size == 1)
+                    {
+                        Byte b = breader.ReadByte();
+                        if (type == ParameterType.BitEnumerated)
+                        {
+                            Utilities.ReverseByte(b);
+                        }
+                        return b;
+                    }
+                    else if (Size == 2)
+                    {
+                        return (UInt16)IPAddress.NetworkToHostOrder((Int16)breader.ReadUInt16());
+                    }
+                    else if (Size == 4)
+                    {
+                        return (UInt32)IPAddress.NetworkToHostOrder((Int32)breader.ReadUInt32());
+                    }
+                    else if (Size == 8)
+                    {
+                        return (UInt64)IPAddress.NetworkToHostOrder((Int64)breader.ReadUInt64());
+                    }
+                }
+                else if (type == ParameterType.Float && Size == 4)
+                {
+                    ba = new Byte[Size];
+                    ba = breader.ReadBytes(Size);
+                    return Utilities.ToFloatInHostOrder(ba);
+                }
+                else if (type == ParameterType.Double && Size == 8)
+                {
+                    ba = new Byte[Size];
+                    ba = breader.ReadBytes(Size);
+                    return Utilities.ToDoubleInHostOrder(ba);
+                }
+                else if ((type == ParameterType.Ascii) || (type == ParameterType.PackedAscii)
+                    || (type == ParameterType.Password) || (type == ParameterType.Euc)
+                      || (type == ParameterType.VisibleString) || (type == ParameterType.OctetString)
+                         || (type == ParameterType.BitString))
+                {
+                    ba = new Byte[Size];
+                    ba = breader.ReadBytes(Size);
+                    if (type == ParameterType.OctetString)
+                    {
+                        return ba;
+                    }
+                    else if (type == ParameterType.BitString)
+                    {
+                        Utilities.RotateAllBits(ba);
+                        return new BitArray(ba);
+                    }
+                    return Encoding.UTF8.GetString(ba).TrimEnd(new char[0]);
+                }
+                else if ((type == ParameterType.Date) || (type == ParameterType.DateTime))
+                {
+                    ba = new Byte[Size];
+                    ba = breader.ReadBytes(Size);
+                    return Utilities.GetDateInHostOrder(ba);
+                }
+                else if ((type == ParameterType.Time) || (type == ParameterType.Duration))
+                {
+                    Int32 msd = IPAddress.NetworkToHostOrder((Int32)breader.ReadInt32());
+                    UInt16 lhw = 0;
+                    if (Size == 6)
+                    {
+                        lhw = (UInt16)IPAddress.NetworkToHostOrder((Int16)breader.ReadUInt16());
+                    }
+                    if (type == ParameterType.Time)
+                    {
+                        return Utilities.GetTimeOfDay(msd, lhw);
+                    }
+                    else
+                    {
+                        return Utilities.GetTimeDifference(msd, lhw);
+                    }
+                }
+                else if (type == ParameterType.TimeValue)
+                {
+                    Int64 ldw = IPAddress.NetworkToHostOrder(breader.ReadInt64());
+                    ldw = ldw / 32;
+                    DateTime start = new DateTime(1972, 1, 1, 0, 0, 0);
+                    return start.AddMilliseconds(ldw);
+                }
+            }
+            throw new ArgumentException(string.Format("Invalid data type {0} in reading a Parameter value.", type));
+        }
+
+        public void WriteValue(Object value)
+        {
+			lock (SyncRoot)
+			{
+                if (value == null)
+                {
+                    throw new ArgumentNullException("value", "Value is null in writing a Parameter value.");
+                }
+                Type type1 = value.GetType();
+                if (type == ParameterType.Boolean && type1 == typeof(bool))
+                {
+                    WriteRawValue(BitConverter.GetBytes((bool)value));
+                    return;
+                }
+                else if (type == ParameterType.Integer && type1 == typeof(sbyte) && Size == 1)
+                {
+                    WriteSByte((sbyte)value);
+                    return;
+                }
+                else if (type == ParameterType.Integer && type1 == typeof(short) && Size == 2)
+                {
+                    WriteRawValue(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int16)value)));
+                    return;
+                }
+                else if (type == ParameterType.Integer && type1 == typeof(int) && Size == 4)
+                {
+                    WriteRawValue(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int32)value)));
+                    return;
+                }
+                else if (type == ParameterType.Integer && type1 == typeof(long) && Size == 8)
+                {
+                    WriteRawValue(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int64)value)));
+                    return;
+                }
+                else if ((type == ParameterType.Unsigned || type == ParameterType.Enumerated
+                    || type == ParameterType.BitEnumerated || type == ParameterType.Index) && type1 == typeof(byte) && Size == 1)
+                {
+                    byte[] ba = new byte[1];
+                    ba[0] = (byte)value;
+                    if (type == ParameterType.BitEnumerated)
+                    {
+                        Utilities.ReverseByte(ba[0]);
+                    }
+                    WriteRawValue(ba);
+                    return;
+                }
+                else if ((type == ParameterType.Unsigned || type == ParameterType.Enumerated
+                    || type == ParameterType.BitEnumerated || type == ParameterType.Index)
+                    && type1 == typeof(ushort) && Size == 2)
+                {
+                    WriteRawValue(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int16)(ushort)value)));
+                    return;
+                }
+                else if ((type == ParameterType.Unsigned || type == ParameterType.Enumerated
+                    || type == ParameterType.BitEnumerated || type == ParameterType.Index)
+                    && type1 == typeof(uint) && Size == 4)
+                {
+                    WriteRawValue(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int32)(uint)value)));
+                    return;
+                }
+                else if ((type == ParameterType.Unsigned || type == ParameterType.Enumerated
+                    || type == ParameterType.BitEnumerated || type == ParameterType.Index)
+                    && type1 == typeof(ulong) && Size == 8)
+                {
+                    WriteRawValue(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int64)(ulong)value)));
+                    return;
+                }
+                else if (type == ParameterType.Float && type1 == typeof(float))
+                {
+                    WriteRawValue(Utilities.ToBytesInNetworkOrder((float)value));
+                    return;
+                }
+                else if (type == ParameterType.Double && type1 == typeof(double))
+                {
+                    WriteRawValue(Utilities.ToBytesInNetworkOrder((double)value));
+                    return;
+                }
+                else if ((type == ParameterType.Ascii || type == ParameterType.PackedAscii
+                    || type == ParameterType.Password || type == ParameterType.Euc
+                      || type == ParameterType.VisibleString) && type1 == typeof(string)
+                         && ((string)value).Length == Size)
+                {
+                    WriteRawValue(Encoding.UTF8.GetBytes((string)value));
+                    return;
+                }
+                else if (type == ParameterType.OctetString && type1 == typeof(byte[])
+                             && ((byte[])value).Length == Size)
+                {
+                    WriteRawValue((byte[])value);
+                    return;
+                }
+                else if (type == ParameterType.BitString && type1 == typeof(BitArray))
+                {
+                    WriteRawValue(Utilities.BitStringToBytesInFmsOrder((BitArray)value, Size));
+                    return;
+                }
+                else if (((type == ParameterType.Date || type == ParameterType.DateTime)
+                         && type1 == typeof(DateTime)))
+                {
+                    WriteRawValue(Utilities.ToBytesInNetworkOrder((DateTime)value));
+                    return;
+                }
+                else if ((type == ParameterType.Time && type1 == typeof(DateTime)))
+                {
+                    WriteRawValue(Utilities.TimeOfDayToBytesInNetworkOrder((DateTime)value, Size));
+                    return;
+                }
+                else if ((type == ParameterType.Duration && type1 == typeof(TimeSpan)))
+                {
+                    WriteRawValue(Utilities.TimeDifferenceToBytesInNetworkOrder((TimeSpan)value, Size));
+                    return;
+                }
+                else if ((type == ParameterType.TimeValue && type1 == typeof(DateTime)))
+                {
+                    WriteRawValue(Utilities.TimeValueToBytesInNetworkOrder((DateTime)value));
+                    return;
+                }
+                throw new ArgumentException(string.Format("Invalid object {0} in writing a Parameter value.", value.ToString()));
+			}
+        }
+
+        private void WriteSByte(sbyte b)
+        {
+            Byte[] ba = new Byte[1];
+            string s = string.Format("{0:X}", b);
+            ba[0] = Byte.Parse(s, System.Globalization.NumberStyles.HexNumber);
+            WriteRawValue(ba);
+        }
+
+        public String ReadStringValue()
+        {
+			lock (SyncRoot)
+			{
+                Object value = ReadValue();
+                if (value != null)
+                {
+                    return Utilities.ValueToString(value, Type, false);
+                }           
+			}
+			return null;
+        }
+
+        public void WriteStringValue(String value)
+        {
+			lock (SyncRoot)
+			{
+                Object f = Utilities.StringToValue(Type, Size, value, false);
+                if (f == null)
+                {
+                    throw new ArgumentException("Invalid value string in Parameter.WriteStringValue.");
+                }
+                WriteValue(f);
+			}
+        }
+
+        public Byte[] ReadRawValue()
+        {
+			lock (SyncRoot)
+			{
+                return ReadFromIndex(Index, SubIndex);
+			}
+        }
+
+        public void WriteRawValue(Byte[] value)
+        {
+			lock (SyncRoot)
+			{
+                WriteToIndex(Index, SubIndex, value);
+			}
+        }
+
+        public int FieldbusSize
+        {
+            get
+            {
+                return (int)size;
+            }
+        }
+
+        public Hashtable GetEnumeration()
+        {
+            Parameter target = (Parameter)Fieldbus.Instance.FindPath("LAB3420.848T_MONITOR.FB VFD.TRANSDUCER 1100.MODE_BLK.TARGET");
+            if (target != null)
+            {
+                target.WriteValue(target.GetEnumeration()["Oos"]);
+            }
+
+            Block b = (Block)Fieldbus.Instance.FindPath("LAB3420.848T_MONITOR.TRANSDUCER 1100");
+            if (b != null)
+            {
+                b.TargetMode = BlockModes.Oos;
+            }
+
+            return null;
+        }
+
+        public bool Writable
+        {
+            get
+            {
+                return bWriteable;
+            }
+        }
+
+        public bool DynamicAttributes
+        {
+            get
+            {
+                return bDynamic;
+            }
+        }
+
+        public override string ToString()
+        {
+            return ReadStringValue();
+        }
+
+    }
+}
