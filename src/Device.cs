@@ -159,7 +159,7 @@ namespace Velledex.FoundationFieldbus
 		{
             lock (SyncRoot)
             {
-                SMServices.Instance.ClearAddress((IPhysicalDevice)this);
+                SMServices.Instance.ClearAddress(this);
             }
 		}
 
@@ -182,7 +182,7 @@ namespace Velledex.FoundationFieldbus
         {
             lock (SyncRoot)
             {
-                SMServices.Instance.SetAddress((IPhysicalDevice)this, (byte)newAddress);
+                SMServices.Instance.SetAddress(this, (byte)newAddress);
             }
         }
 		
@@ -206,7 +206,7 @@ namespace Velledex.FoundationFieldbus
 		{
             lock (SyncRoot)
             {
-                SMServices.Instance.ClearPdTag((IPhysicalDevice)this);
+                SMServices.Instance.ClearPdTag(this);
                 SetName("");
             }
 		}

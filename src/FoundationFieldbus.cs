@@ -6,7 +6,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 
-using Velledex.FoundationFieldbus.Etap;
 using System.Windows.Forms;
 using System.Diagnostics;
 using Microsoft.Win32;

@@ -772,9 +772,9 @@ internal static class Logger
         {
             Assembly assembly = Assembly.GetExecutingAssembly();
             String loc = assembly.Location;
-            int idx = loc.LastIndexOf('\\');
+            int idx = loc.LastIndexOf(Path.DirectorySeparatorChar);
             if (idx == -1) return;
-            String filename = loc.Substring(0, idx) + "\\apilog.txt";
+            String filename = loc.Substring(0, idx) + Path.DirectorySeparatorChar + "apilog.txt";
             StreamWriter txtStream = null;
             try
             {

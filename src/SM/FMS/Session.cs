@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using Velledex.AlreNo.Logging;
 
 // Suppress CS0168, Compiler notifies of "Unused private field", disable for now
 #pragma warning disable 0168

@@ -7,7 +7,6 @@ using System.IO;
 using System.Threading;
 using System.Net;
 using System.Net.Sockets;
-using Velledex.AlreNo.Logging;
 using System.Timers;
 using System.Net.NetworkInformation;
 

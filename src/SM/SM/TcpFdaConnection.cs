@@ -1,5 +1,4 @@
 using System;
-using Velledex.AlreNo.Logging;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
