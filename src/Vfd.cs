@@ -171,6 +171,9 @@ namespace Velledex.FoundationFieldbus
         /// </summary>
         internal void Close()
         {
+            if (!open)
+                return;
+
             lock (SyncRoot)
             {
                 if (!open)
