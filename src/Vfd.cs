@@ -132,16 +132,20 @@ namespace Velledex.FoundationFieldbus
             return (host == null) ? null : FMSServices.Instance.FindSession(host.Name);
         }
 
-        private FdaMsg Send(FdaMsg req)
+        private Session GetSession()
         {
             Host host = (Host)GetAncestor(typeof(Host));
             Session session = (host == null) ? null : host.GetSession();
             if (session == null)
                 throw new FieldbusException(string.Format("No FDA session for VFD {0}.", Name));
+            return session;
+        }
 
+        private FdaMsg Send(FdaMsg req)
+        {
             req.setFdaAddress(fdaAddr);
             bool success;
-            return session.SendMsg(req, out success);
+            return GetSession().SendMsg(req, out success);
         }
 
         /// <summary>
@@ -161,7 +165,7 @@ namespace Velledex.FoundationFieldbus
                 Utilities.ValidateFdaResponse(rsp, typeof(FmsInitRsp), "Initiate");
 
                 open = true;
-                FindSession().AddVfd(this);
+                GetSession().AddVfd(this);
                 return true;
             }
         }

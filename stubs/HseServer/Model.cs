@@ -371,10 +371,10 @@ namespace Velledex.FoundationFieldbus.Stubs
         {
             var r = new R(req.Data);
             byte queryType = r.U8(); r.Bytes(3); r.U32();
-            string pdTag = r.Text(32), vfdTag = r.Text(32).Trim();
+            r.Bytes(32);
+            string vfdTag = r.Text(32).Trim();
             r.End();
             Device d = req.Link == LinkId ? DeviceAt(req.Node) : null;
-            if (d == null && pdTag.Length > 0) d = Devices.FirstOrDefault(x => x.Tag == pdTag);
             if (d == null) throw FmsError.NoObject("no such device");
             uint vfdRef = vfdTag == "MIB VFD" ? 1u : vfdTag == "FB VFD" ? 2u : 0u;
             if (vfdRef == 0) throw new FmsError(8, 6, "no such VFD tag");
@@ -404,31 +404,21 @@ namespace Velledex.FoundationFieldbus.Stubs
             moved = null;
             var r = new R(req.Data);
             string id = r.Text(32), pdTag = r.Text(32);
-            byte newAddress = r.U8(); r.U8(); r.U16();
-            uint repeatTime = r.U32();
+            byte newAddress = r.U8(); r.U8(); r.U16(); r.U32();
             r.U16(); r.U16(); r.Bytes(16); r.Bytes(3); r.U8(); r.End();
-            if (req.Link == 0 && req.Node == 0)
+            Device d = Addressed(req, id);
+            if (newAddress != 0)
             {
-                // The host itself: its HSE repeat time.
-                if (id.Trim() != InterfaceDeviceId) throw new FmsError(8, 4, "device id differs");
-                if (repeatTime != 0 && repeatTime != HseRepeatTime) { HseRepeatTime = repeatTime; AnnunVersNum++; }
+                if (newAddress <= InterfaceNode || newAddress > 0xFB) throw new FmsError(8, 7, "invalid address");
+                if (Devices.Any(x => x != d && x.Node == newAddress)) throw new FmsError(8, 2, "address in use");
+                if (d.Node != newAddress) { d.Node = newAddress; moved = d; }
             }
             else
             {
-                Device d = Addressed(req, id);
-                if (newAddress != 0)
-                {
-                    if (newAddress <= InterfaceNode || newAddress > 0xFB) throw new FmsError(8, 7, "invalid address");
-                    if (Devices.Any(x => x != d && x.Node == newAddress)) throw new FmsError(8, 2, "address in use");
-                    if (d.Node != newAddress) { d.Node = newAddress; moved = d; }
-                }
-                else
-                {
-                    if (pdTag.Length > 0 && Devices.Any(x => x != d && x.Tag == pdTag)) throw new FmsError(8, 2, "tag in use");
-                    d.Tag = pdTag;
-                }
-                Changed(d);
+                if (pdTag.Length > 0 && Devices.Any(x => x != d && x.Tag == pdTag)) throw new FmsError(8, 2, "tag in use");
+                d.Tag = pdTag;
             }
+            Changed(d);
             return req.Response(new W().U16(0).U16(MaxDeviceIndex).U32(HseRepeatTime).ToArray());
         }
 
@@ -550,15 +540,7 @@ namespace Velledex.FoundationFieldbus.Stubs
             if (sub > 1) throw FmsError.NoObject("no subindex");
             if (data.Length != 1) throw FmsError.BadLength();
             if (data[0] < 1 || data[0] > 4) throw new FmsError(8, 7, "out of range");
-            if (data[0] == 1) return null;
-            if (data[0] == 3)
-            {
-                // Restart with defaults: every FB VFD value back to its default; block tags stay.
-                Od fresh = BuildFb(dev);
-                foreach (ushort b in new ushort[] { 300, 400, 500 }) fresh.Objects[b].Values[0] = od.Objects[b].Values[0];
-                dev.Fb = fresh;
-            }
-            return dev;   // RESTART reads back 1 (run)
+            return data[0] == 1 ? null : dev;   // RESTART reads back 1 (run)
         }
 
         #endregion

@@ -82,6 +82,8 @@ namespace Velledex.FoundationFieldbus.Tests
         {
             LiveList.Dispose();
             server.Stop();
+            Assert.False(LiveList.IsAlive());
+            Assert.Null(Host.LocalHost());
         }
     }
 
