@@ -28,31 +28,35 @@ namespace Velledex.FoundationFieldbus.Tests
             Assert.True(Cfg770.IsLinkMaster(Serial));
         }
 
-        [Theory]
-        [InlineData("SlotTime", 0, 4096)]
-        [InlineData("PerDlpduPhlOverhead", 1, 64)]
-        [InlineData("MaxResponseDelay", 0, 12)]
-        [InlineData("MinInterPduDelay", -1, 121)]
-        [InlineData("FirstUnpolledNode", 0x13, 0xF8)]
-        [InlineData("NumberOfUnpolledNodes", -1, 0xE5)]
-        public void ABusParameterJustOutOfRangeFailsNamingItAndStoresNothing(string name, int below, int above)
+        [Fact]
+        public void EachBusParameterJustOutOfRangeFailsNamingItAndStoresNothing()
         {
-            BusParameters edges = Cfg770.GetBusParameters(Serial);
-            foreach (int value in new[] { below + 1, above - 1 })
+            object[][] ranges =
             {
-                Set(edges, name, value);
-                Assert.True(Cfg770.SetBusParameters(Serial, edges).IsSuccess);
-            }
+                new object[] { "SlotTime", 1, 4095 }, new object[] { "PerDlpduPhlOverhead", 2, 63 },
+                new object[] { "MaxResponseDelay", 1, 11 }, new object[] { "MinInterPduDelay", 0, 120 },
+                new object[] { "FirstUnpolledNode", 0x14, 0xF7 }, new object[] { "NumberOfUnpolledNodes", 0, 0xE4 }
+            };
+            foreach (object[] range in ranges)
+            {
+                string name = (string)range[0];
+                BusParameters edges = Cfg770.GetBusParameters(Serial);
+                foreach (int value in new[] { (int)range[1], (int)range[2] })
+                {
+                    Set(edges, name, value);
+                    Assert.True(Cfg770.SetBusParameters(Serial, edges).IsSuccess, name);
+                }
 
-            foreach (int value in new[] { below, above })
-            {
-                BusParameters bad = Cfg770.GetBusParameters(Serial);
-                bad.SlotTime = 100;
-                Set(bad, name, value);
-                CmdResult result = Cfg770.SetBusParameters(Serial, bad);
-                Assert.False(result.IsSuccess);
-                Assert.Contains(name, result.Description);
-                Assert.Equal(edges, Cfg770.GetBusParameters(Serial));
+                foreach (int value in new[] { (int)range[1] - 1, (int)range[2] + 1 })
+                {
+                    BusParameters bad = Cfg770.GetBusParameters(Serial);
+                    bad.SlotTime = 100;
+                    Set(bad, name, value);
+                    CmdResult result = Cfg770.SetBusParameters(Serial, bad);
+                    Assert.False(result.IsSuccess, name);
+                    Assert.Contains(name, result.Description);
+                    Assert.Equal(edges, Cfg770.GetBusParameters(Serial));
+                }
             }
         }
 
