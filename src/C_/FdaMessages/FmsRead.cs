@@ -102,35 +102,16 @@ namespace Velledex.FoundationFieldbus
     #region FmsReadWithSubindexReq
 
     /// <summary>
-    /// FmsReadWithSubindexReq Class
+    /// FmsReadWithSubindexReq Class: the read request followed by a subindex.
     /// </summary>
-    class FmsReadWithSubindexReq : FdaMsg
+    class FmsReadWithSubindexReq : FmsReadReq
     {
-        private uint index;
         private uint subindex;
 
         public FmsReadWithSubindexReq()
         {
-            protocolId = 3;
-            cnfmMsgType = REQUEST_MESSAGE;
-            cnfmFlag = true;
             serviceId = 82; // READ_WITH_SUBINDEX
             Name = "FmsReadWithSubindexReq";
-        }
-
-        /// <summary>
-        /// Get or set the object index.
-        /// </summary>
-        public uint Index
-        {
-            get
-            {
-                return index;
-            }
-            set
-            {
-                index = value;
-            }
         }
 
         /// <summary>
@@ -150,19 +131,19 @@ namespace Velledex.FoundationFieldbus
 
         public override void ReceiveData(BinaryReader inBuffer)
         {
-            index = readUInt(inBuffer);
+            base.ReceiveData(inBuffer);
             subindex = readUInt(inBuffer);
         }
 
         protected override void SendData(BinaryWriter outBuffer)
         {
-            outBuffer.Write(IPAddress.HostToNetworkOrder((int)index));
+            base.SendData(outBuffer);
             outBuffer.Write(IPAddress.HostToNetworkOrder((int)subindex));
         }
 
         protected override uint GetDataSize()
         {
-            return 8;
+            return base.GetDataSize() + 4;
         }
     }
     #endregion
@@ -170,45 +151,14 @@ namespace Velledex.FoundationFieldbus
     #region FmsReadWithSubindexRsp
 
     /// <summary>
-    /// FmsReadWithSubindexRsp Class
+    /// FmsReadWithSubindexRsp Class: the same data as the read response.
     /// </summary>
-    class FmsReadWithSubindexRsp : FdaMsg
+    class FmsReadWithSubindexRsp : FmsReadRsp
     {
-        private byte[] data = new byte[0];
-
         public FmsReadWithSubindexRsp()
         {
-            protocolId = 3;
-            cnfmMsgType = RESPONSE_MESSAGE;
-            cnfmFlag = true;
             serviceId = 82; // READ_WITH_SUBINDEX
             Name = "FmsReadWithSubindexRsp";
-        }
-
-        /// <summary>
-        /// Get the data read.
-        /// </summary>
-        public byte[] Data
-        {
-            get
-            {
-                return data;
-            }
-        }
-
-        public override void ReceiveData(BinaryReader inBuffer)
-        {
-            data = readVariableData(inBuffer);
-        }
-
-        protected override void SendData(BinaryWriter outBuffer)
-        {
-            outBuffer.Write(data);
-        }
-
-        protected override uint GetDataSize()
-        {
-            return (uint)data.Length;
         }
     }
     #endregion

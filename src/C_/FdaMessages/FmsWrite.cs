@@ -191,30 +191,14 @@ namespace Velledex.FoundationFieldbus
     #region FmsWriteWithSubindexRsp
 
     /// <summary>
-    /// FmsWriteWithSubindexRsp Class
+    /// FmsWriteWithSubindexRsp Class: empty, as the write response.
     /// </summary>
-    class FmsWriteWithSubindexRsp : FdaMsg
+    class FmsWriteWithSubindexRsp : FmsWriteRsp
     {
         public FmsWriteWithSubindexRsp()
         {
-            protocolId = 3;
-            cnfmMsgType = RESPONSE_MESSAGE;
-            cnfmFlag = true;
             serviceId = 83; // WRITE_WITH_SUBINDEX
             Name = "FmsWriteWithSubindexRsp";
-        }
-
-        public override void ReceiveData(BinaryReader inBuffer)
-        {
-        }
-
-        protected override void SendData(BinaryWriter outBuffer)
-        {
-        }
-
-        protected override uint GetDataSize()
-        {
-            return 0;
         }
     }
     #endregion
