@@ -32,7 +32,6 @@ namespace Velledex.FoundationFieldbus.Stubs
 
         public ushort Link { get { return (ushort)(Fda >> 16); } }
         public byte Node { get { return (byte)(Fda >> 8); } }
-        public byte Selector { get { return (byte)Fda; } }
 
         /// <summary>The message length field of a header.</summary>
         public static uint LengthOf(byte[] header) { return new R(header, 8, 4).U32(); }
@@ -120,7 +119,6 @@ namespace Velledex.FoundationFieldbus.Stubs
         public W Bytes(byte[] v) { s.Write(v, 0, v.Length); return this; }
         /// <summary>Fixed-width text: cut or padded to n bytes with pad (tags: space, others: zero).</summary>
         public W Text(string v, int n, byte pad) { return Bytes(Wire.Fixed(v, n, pad)); }
-        public int Length { get { return (int)s.Length; } }
         public byte[] ToArray() { return s.ToArray(); }
     }
 
