@@ -302,6 +302,10 @@ namespace Velledex.FoundationFieldbus
                 waitCount++;
                 WaitForDevice(devID, pdTag, bDefaultAddress, nodeAddress);
             }
+            else
+            {
+                device = null;
+            }
         }
 
         /// <summary>

@@ -727,30 +727,24 @@ namespace Velledex.FoundationFieldbus
             {
                 return null;
             }
-			lock (SyncRoot)
-			{
-                if (Parent.GetType() == ancestorType)
-                {
-                    return Parent;
-                }
-                return Parent.GetAncestor(ancestorType);
-			}
+            if (Parent.GetType() == ancestorType)
+            {
+                return Parent;
+            }
+            return Parent.GetAncestor(ancestorType);
         }
 
         public string GetPath()
         {
-			lock (SyncRoot)
-			{
-                if (this is Fieldbus)
-                {
-                    throw new NotSupportedException("Fieldbus does not have a path.");
-                }
-                if (Parent is Fieldbus)
-                {
-                    return Name;
-                }
-                return (Parent.GetPath() + "." + Name);
-			}
+            if (this is Fieldbus)
+            {
+                throw new NotSupportedException("Fieldbus does not have a path.");
+            }
+            if (Parent is Fieldbus)
+            {
+                return Name;
+            }
+            return (Parent.GetPath() + "." + Name);
         }
 
         public string GetPath(Node ancestor)
@@ -768,18 +762,11 @@ namespace Velledex.FoundationFieldbus
 
         private string GetPath(Node ancestor, bool firstPass)
         {
-			lock (SyncRoot)
-			{
-                if (Parent.Equals(ancestor))
-                {
-                    if (firstPass)
-                    {
-                        return (Parent.Name + "." + Name);
-                    }
-                    return Parent.Name;
-                }
-                return (Parent.GetPath(ancestor, false) + "." + Name);
+            if (Parent.Equals(ancestor))
+            {
+                return (Parent.Name + "." + Name);
             }
+            return (Parent.GetPath(ancestor, false) + "." + Name);
         }
 
         public override bool Equals(object obj)
@@ -1001,7 +988,7 @@ namespace Velledex.FoundationFieldbus
                         Byte b = breader.ReadByte();
                         if (type == ParameterType.BitEnumerated)
                         {
-                            Utilities.ReverseByte(b);
+                            b = Utilities.ReverseByte(b);
                         }
                         return b;
                     }
@@ -1123,7 +1110,7 @@ namespace Velledex.FoundationFieldbus
                     ba[0] = (byte)value;
                     if (type == ParameterType.BitEnumerated)
                     {
-                        Utilities.ReverseByte(ba[0]);
+                        ba[0] = Utilities.ReverseByte(ba[0]);
                     }
                     WriteRawValue(ba);
                     return;
@@ -1266,7 +1253,7 @@ namespace Velledex.FoundationFieldbus
             Parameter target = (Parameter)Fieldbus.Instance.FindPath("LAB3420.848T_MONITOR.FB VFD.TRANSDUCER 1100.MODE_BLK.TARGET");
             if (target != null)
             {
-                target.WriteValue(target.GetEnumeration()["Oos"]);
+                target.WriteValue((byte)BlockModes.Oos);
             }
 
             Block b = (Block)Fieldbus.Instance.FindPath("LAB3420.848T_MONITOR.TRANSDUCER 1100");

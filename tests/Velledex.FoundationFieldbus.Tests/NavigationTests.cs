@@ -30,6 +30,7 @@ namespace Velledex.FoundationFieldbus.Tests
             Assert.Same(pt, rb.GetAncestor(typeof(Device)));
             Assert.Same(rb, segment.FindBlock("RB-0001"));
             Assert.Same(rb, fieldbus.FindPath(rb.GetPath()));
+            Assert.Equal(rb.GetPath().Substring(host.Name.Length + 1), rb.GetPath(segment));
             Assert.Null(fieldbus.FindPath(pt.GetPath() + ".NO SUCH VFD"));
         }
 

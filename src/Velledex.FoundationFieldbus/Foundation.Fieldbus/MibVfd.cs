@@ -525,14 +525,10 @@ namespace Velledex.FoundationFieldbus
             lock (SyncRoot)
             {
                 Host host = (Host)vfd.GetAncestor(typeof(Host));
-                try
+                if (!host.IsLocal)
                 {
-                    if (!host.IsLocal)
-                    {
-                        throw new NotSupportedException(String.Format("Failed to set Segment's Macro cycle, {0} is not a Local Host.", host.Name));
-                    }
+                    throw new NotSupportedException(String.Format("Failed to set Segment's Macro cycle, {0} is not a Local Host.", host.Name));
                 }
-                catch { }
 
                 if (SyncAndScheduleStartOD != 0)
                 {
