@@ -727,24 +727,24 @@ namespace Velledex.FoundationFieldbus
             {
                 return null;
             }
-            if (Parent.GetType() == ancestorType)
-            {
-                return Parent;
-            }
-            return Parent.GetAncestor(ancestorType);
+                if (Parent.GetType() == ancestorType)
+                {
+                    return Parent;
+                }
+                return Parent.GetAncestor(ancestorType);
         }
 
         public string GetPath()
         {
-            if (this is Fieldbus)
-            {
-                throw new NotSupportedException("Fieldbus does not have a path.");
-            }
-            if (Parent is Fieldbus)
-            {
-                return Name;
-            }
-            return (Parent.GetPath() + "." + Name);
+                if (this is Fieldbus)
+                {
+                    throw new NotSupportedException("Fieldbus does not have a path.");
+                }
+                if (Parent is Fieldbus)
+                {
+                    return Name;
+                }
+                return (Parent.GetPath() + "." + Name);
         }
 
         public string GetPath(Node ancestor)
@@ -762,11 +762,11 @@ namespace Velledex.FoundationFieldbus
 
         private string GetPath(Node ancestor, bool firstPass)
         {
-            if (Parent.Equals(ancestor))
-            {
-                return (Parent.Name + "." + Name);
-            }
-            return (Parent.GetPath(ancestor, false) + "." + Name);
+                if (Parent.Equals(ancestor))
+                {
+                        return (Parent.Name + "." + Name);
+                }
+                return (Parent.GetPath(ancestor, false) + "." + Name);
         }
 
         public override bool Equals(object obj)

@@ -525,10 +525,10 @@ namespace Velledex.FoundationFieldbus
             lock (SyncRoot)
             {
                 Host host = (Host)vfd.GetAncestor(typeof(Host));
-                if (!host.IsLocal)
-                {
-                    throw new NotSupportedException(String.Format("Failed to set Segment's Macro cycle, {0} is not a Local Host.", host.Name));
-                }
+                    if (!host.IsLocal)
+                    {
+                        throw new NotSupportedException(String.Format("Failed to set Segment's Macro cycle, {0} is not a Local Host.", host.Name));
+                    }
 
                 if (SyncAndScheduleStartOD != 0)
                 {
