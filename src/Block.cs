@@ -27,7 +27,7 @@ namespace Velledex.FoundationFieldbus
     private byte numView3 = 0;
     private byte numView4 = 0;
     private List<View> blockViews = new List<View>( );
-    private long modeTimeout = ( long )100000000;
+    private long modeTimeout = 100000000;
     private object SyncRoot = new object( );
 
     internal Block( Vfd v, uint index, BlockType type, byte[ ] block )
@@ -115,46 +115,46 @@ namespace Velledex.FoundationFieldbus
         throw new ArgumentException( string.Format( "Input array length is not equal to 62 in parsing block structure, array length:{0}.", block.Length ), "block" );
       }
 
-      MemoryStream br = null;
-      BinaryReader br1 = null;
+      MemoryStream ms = null;
+      BinaryReader br = null;
 
       try
       {
-        br = new MemoryStream( block );
-        br1 = new BinaryReader( br );
+        ms = new MemoryStream( block );
+        br = new BinaryReader( ms );
 
         //as per spec number data type read bytes in big endian order
-        br1.BaseStream.Position = 0;
+        br.BaseStream.Position = 0;
         byte[ ] t = new byte[ 32 ];
 
-        t = br1.ReadBytes( 32 );
+        t = br.ReadBytes( 32 );
         lock ( SyncRoot )
         {
           this.SetName( System.Text.Encoding.UTF8.GetString( t ) );
 
-          this.ddMemberId = ( uint )IPAddress.NetworkToHostOrder( ( int )br1.ReadUInt32( ) );
-          this.ddItemId = ( uint )IPAddress.NetworkToHostOrder( ( int )br1.ReadUInt32( ) );
-          this.ddRev = ( ushort )IPAddress.NetworkToHostOrder( ( short )br1.ReadUInt16( ) );
-          this.profile = ( ushort )IPAddress.NetworkToHostOrder( ( short )br1.ReadUInt16( ) );
-          this.profileRev = ( ushort )IPAddress.NetworkToHostOrder( ( short )br1.ReadUInt16( ) );
-          this.execTime = ( uint )IPAddress.NetworkToHostOrder( ( int )br1.ReadUInt32( ) );
-          this.execPeriod = ( uint )IPAddress.NetworkToHostOrder( ( int )br1.ReadUInt32( ) );
-          this.numParams = ( ushort )IPAddress.NetworkToHostOrder( ( short )br1.ReadUInt16( ) );
-          this.nextFbToExec = ( ushort )IPAddress.NetworkToHostOrder( ( short )br1.ReadUInt16( ) );
-          this.viewStartIndex = ( ushort )IPAddress.NetworkToHostOrder( ( short )br1.ReadUInt16( ) );
-          this.numView3 = br1.ReadByte( );
-          this.numView4 = br1.ReadByte( );
+          this.ddMemberId = ( uint )IPAddress.NetworkToHostOrder( ( int )br.ReadUInt32( ) );
+          this.ddItemId = ( uint )IPAddress.NetworkToHostOrder( ( int )br.ReadUInt32( ) );
+          this.ddRev = ( ushort )IPAddress.NetworkToHostOrder( ( short )br.ReadUInt16( ) );
+          this.profile = ( ushort )IPAddress.NetworkToHostOrder( ( short )br.ReadUInt16( ) );
+          this.profileRev = ( ushort )IPAddress.NetworkToHostOrder( ( short )br.ReadUInt16( ) );
+          this.execTime = ( uint )IPAddress.NetworkToHostOrder( ( int )br.ReadUInt32( ) );
+          this.execPeriod = ( uint )IPAddress.NetworkToHostOrder( ( int )br.ReadUInt32( ) );
+          this.numParams = ( ushort )IPAddress.NetworkToHostOrder( ( short )br.ReadUInt16( ) );
+          this.nextFbToExec = ( ushort )IPAddress.NetworkToHostOrder( ( short )br.ReadUInt16( ) );
+          this.viewStartIndex = ( ushort )IPAddress.NetworkToHostOrder( ( short )br.ReadUInt16( ) );
+          this.numView3 = br.ReadByte( );
+          this.numView4 = br.ReadByte( );
         }
       }
       finally
       {
-        if ( br1 != null )
-        {
-          br1.Close( );
-        }
         if ( br != null )
         {
           br.Close( );
+        }
+        if ( ms != null )
+        {
+          ms.Close( );
         }
       }
     }
@@ -525,7 +525,7 @@ namespace Velledex.FoundationFieldbus
     {
       get
       {
-        return new TimeSpan( ( uint )( this.execTime * ( ushort )CntrlConstants.ACTUAL_TIME_CONVERTER ) );
+        return new TimeSpan( this.execTime * ( ushort )CntrlConstants.ACTUAL_TIME_CONVERTER );
       }
     }
 
@@ -533,7 +533,7 @@ namespace Velledex.FoundationFieldbus
     {
       get
       {
-        return new TimeSpan( ( uint )( this.execPeriod * ( ushort )CntrlConstants.ACTUAL_TIME_CONVERTER ) );
+        return new TimeSpan( this.execPeriod * ( ushort )CntrlConstants.ACTUAL_TIME_CONVERTER );
       }
 
       set
@@ -616,9 +616,9 @@ namespace Velledex.FoundationFieldbus
           throw new ArgumentOutOfRangeException( viewNumber.ToString( ), "Invalid viewNumber and/or subViewNumber values in getting view." );
         }
 
-        int viewIndex = ( int )( this.ViewStartIndex + viewNumber + subViewNumber - 2 );
+        int viewIndex = this.ViewStartIndex + viewNumber + subViewNumber - 2;
         if ( viewNumber > 3 )
-          viewIndex += ( int )( this.View3Count - 1 );
+          viewIndex += this.View3Count - 1;
 
         viewName = "VIEW_" + viewNumber + "." + ( subViewNumber ).ToString( );
         retView = this.GetReadView( viewName );

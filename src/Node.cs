@@ -17,8 +17,8 @@ namespace Velledex.FoundationFieldbus
     {
         private string m_name;
         private Node m_parent;
-        private Collection<Node> m_chidrenList;
-        private ReadOnlyCollection<Node> m_chidren;
+        private Collection<Node> m_childrenList;
+        private ReadOnlyCollection<Node> m_children;
 
 		private object SyncRoot = new object();
 
@@ -36,8 +36,8 @@ namespace Velledex.FoundationFieldbus
             m_parent = parent;
             if (hasChild)
             {
-                m_chidrenList = new Collection<Node>();
-                m_chidren = new ReadOnlyCollection<Node>(m_chidrenList);
+                m_childrenList = new Collection<Node>();
+                m_children = new ReadOnlyCollection<Node>(m_childrenList);
             }
         }
 
@@ -67,11 +67,11 @@ namespace Velledex.FoundationFieldbus
                 }
 
 			    Device dev = this as Device;
-                Block blg = this as Block;
+                Block block = this as Block;
 					
 				lock (SyncRoot)
 				{
-					if ((dev == null) && (blg == null))
+					if ((dev == null) && (block == null))
 					{
 						throw new NotSupportedException(string.Format("Can not set this node {0} name.", Name));
 					}                
@@ -83,18 +83,18 @@ namespace Velledex.FoundationFieldbus
                     {
                         dev.SetPdTag(value);
                     }
-                    else if (blg != null)
+                    else if (block != null)
                     {
                         if (!Utilities.IsValidTagName(value))
                         {
                             throw new ArgumentException(string.Format("Invalid character(s) in the new name {0}.", value));
                         }
-                        Segment i = (Segment) GetAncestor(typeof(Segment));
-                        if (i == null)
+                        Segment segment = (Segment) GetAncestor(typeof(Segment));
+                        if (segment == null)
                         {
                             throw new FieldbusException(string.Format("Failed to find this node {0} ancestor segment.", Name));
                         }
-                        if (!i.CanSetNetworkParameters())
+                        if (!segment.CanSetNetworkParameters())
                         {
                             throw new NotSupportedException(string.Format("Block {0} is not belong to a local host, or ancestor Segment is not a LAS.", Name));
                         }                     
@@ -109,7 +109,7 @@ namespace Velledex.FoundationFieldbus
                         }
                         value = value.PadRight(0x20);
                         byte[] array = Encoding.UTF8.GetBytes(value);
-                        blg.Write(0, 1, array);
+                        block.Write(0, 1, array);
                         m_name = value;
                     }
 				}             
@@ -128,7 +128,7 @@ namespace Velledex.FoundationFieldbus
         {
             get
             {
-                return m_chidren;
+                return m_children;
             }
         }
 
@@ -136,7 +136,7 @@ namespace Velledex.FoundationFieldbus
         {
             get
             {
-                return m_chidrenList;
+                return m_childrenList;
             }
         }
 
@@ -154,13 +154,13 @@ namespace Velledex.FoundationFieldbus
             {
                 throw new ArgumentNullException("childNode", "In adding a node child.");
             }
-            if (m_chidrenList != null)
+            if (m_childrenList != null)
             {
 				lock (SyncRoot)
 				{
                     if (!ContainChild(childNode.Name))
                     {
-                        m_chidrenList.Add(childNode);
+                        m_childrenList.Add(childNode);
                     }
 				}
             }
@@ -177,7 +177,7 @@ namespace Velledex.FoundationFieldbus
                 Node child = GetChild(name);
                 if (child != null)
                 {
-                    m_chidrenList.Remove(child);
+                    m_childrenList.Remove(child);
                 }
                 return child;
             }
@@ -187,10 +187,10 @@ namespace Velledex.FoundationFieldbus
         {
             lock (SyncRoot)
             {
-                if ((m_chidrenList != null) && (m_chidrenList.Count > 0))
+                if ((m_childrenList != null) && (m_childrenList.Count > 0))
                 {
                     string name = child.Name;
-                    m_chidrenList.Remove(child);
+                    m_childrenList.Remove(child);
                 }  
             }
         }
@@ -200,10 +200,10 @@ namespace Velledex.FoundationFieldbus
             Node[] array = null;
 			lock (SyncRoot)
             {
-                if ((m_chidrenList != null) && (m_chidrenList.Count > 0))
+                if ((m_childrenList != null) && (m_childrenList.Count > 0))
                 {
-                    array = new Node[m_chidrenList.Count];
-                    m_chidrenList.CopyTo(array, 0);
+                    array = new Node[m_childrenList.Count];
+                    m_childrenList.CopyTo(array, 0);
                 }
             }
             return array;
@@ -213,7 +213,7 @@ namespace Velledex.FoundationFieldbus
         {
             lock (SyncRoot)
             {
-                if (m_chidrenList != null)
+                if (m_childrenList != null)
                 {
                     Node[] children = GetChildren();
                     if (children != null)
@@ -222,7 +222,7 @@ namespace Velledex.FoundationFieldbus
                         {
                             children[i].RemoveAllChildren();
                         }
-                        m_chidrenList.Clear();
+                        m_childrenList.Clear();
                     }
                 }
             }
@@ -263,7 +263,7 @@ namespace Velledex.FoundationFieldbus
         {
             byte[] buffer = null;
             long ticks = DateTime.Now.Ticks;
-            long num2;
+            long elapsedMs;
 			lock (SyncRoot)
 			{
                 Vfd item = this as Vfd;
@@ -290,8 +290,8 @@ namespace Velledex.FoundationFieldbus
                     }
                 }
 			}
-            num2 = (DateTime.Now.Ticks - ticks) / ((long) 0x2710L);
-            Logger.LogMsg(LogLevel.Info, "Node Read Index: " + index + " processing time: " + num2 + " ms.");
+            elapsedMs = (DateTime.Now.Ticks - ticks) / TimeSpan.TicksPerMillisecond;
+            Logger.LogMsg(LogLevel.Info, "Node Read Index: " + index + " processing time: " + elapsedMs + " ms.");
             return buffer;
         }
 
@@ -299,7 +299,7 @@ namespace Velledex.FoundationFieldbus
         {
             byte[] buffer = null;
             long ticks = DateTime.Now.Ticks;
-            long num2;
+            long elapsedMs;
 			lock (SyncRoot)
 			{
                 Vfd item = this as Vfd;
@@ -326,8 +326,8 @@ namespace Velledex.FoundationFieldbus
                     }
                 }
 			}
-            num2 = (DateTime.Now.Ticks - ticks) / ((long) 0x2710L);
-            Logger.LogMsg(LogLevel.Info, "Node Read Index: " + index + " subIndex: " + subIndex + " processing time: " + num2 + " ms.");
+            elapsedMs = (DateTime.Now.Ticks - ticks) / TimeSpan.TicksPerMillisecond;
+            Logger.LogMsg(LogLevel.Info, "Node Read Index: " + index + " subIndex: " + subIndex + " processing time: " + elapsedMs + " ms.");
             return buffer;
         }
 
@@ -369,8 +369,8 @@ namespace Velledex.FoundationFieldbus
                     }
                 }
 			}
-            long num2 = (DateTime.Now.Ticks - ticks) / ((long) 0x2710L);
-            Logger.LogMsg(LogLevel.Info, "Node Write Index: " + index + " processing time: " + num2 + " ms.");
+            long elapsedMs = (DateTime.Now.Ticks - ticks) / TimeSpan.TicksPerMillisecond;
+            Logger.LogMsg(LogLevel.Info, "Node Write Index: " + index + " processing time: " + elapsedMs + " ms.");
         }
 
         public void WriteToIndex(int index, int subIndex, byte[] value)
@@ -411,8 +411,8 @@ namespace Velledex.FoundationFieldbus
                     }
                 }
 			}
-            long num2 = (DateTime.Now.Ticks - ticks) / ((long) 0x2710L);
-            Logger.LogMsg(LogLevel.Info, "Node Write Index: " + index + " subIndex: " + subIndex + " processing time: " + num2 + " ms.");
+            long elapsedMs = (DateTime.Now.Ticks - ticks) / TimeSpan.TicksPerMillisecond;
+            Logger.LogMsg(LogLevel.Info, "Node Write Index: " + index + " subIndex: " + subIndex + " processing time: " + elapsedMs + " ms.");
         }
 
         public Device FindDevice(string name)
@@ -548,10 +548,10 @@ namespace Velledex.FoundationFieldbus
                     {
                         for (int k = 0; k < array.Length; k++)
                         {
-                            Device device2 = ((Segment)array[k]).GetDevice(id);
-                            if (device2 != null)
+                            Device device = ((Segment)array[k]).GetDevice(id);
+                            if (device != null)
                             {
-                                return device2;
+                                return device;
                             }
                         }
                     }
@@ -573,7 +573,7 @@ namespace Velledex.FoundationFieldbus
             }
             Collection<Node> list = new Collection<Node>();
             Node[] array = null;
-            Node[] nodeArray3 = null;
+            Node[] devices = null;
             Node item = null;
 			lock (SyncRoot)
 			{
@@ -607,12 +607,12 @@ namespace Velledex.FoundationFieldbus
                             {
                                 for (int j = 0; j < array.Length; j++)
                                 {
-                                    nodeArray3 = array[j].GetChildren();
-                                    if (nodeArray3 != null)
+                                    devices = array[j].GetChildren();
+                                    if (devices != null)
                                     {
-                                        for (int k = 0; k < nodeArray3.Length; k++)
+                                        for (int k = 0; k < devices.Length; k++)
                                         {
-                                            item = FindBlock((Device)nodeArray3[k], name);
+                                            item = FindBlock((Device)devices[k], name);
                                             if (item != null)
                                             {
                                                 list.Add(item);
@@ -631,12 +631,12 @@ namespace Velledex.FoundationFieldbus
                     {
                         for (int m = 0; m < array.Length; m++)
                         {
-                            nodeArray3 = array[m].GetChildren();
-                            if (nodeArray3 != null)
+                            devices = array[m].GetChildren();
+                            if (devices != null)
                             {
-                                for (int n = 0; n < nodeArray3.Length; n++)
+                                for (int n = 0; n < devices.Length; n++)
                                 {
-                                    item = FindBlock((Device)nodeArray3[n], name);
+                                    item = FindBlock((Device)devices[n], name);
                                     if (item != null)
                                     {
                                         list.Add(item);
@@ -648,12 +648,12 @@ namespace Velledex.FoundationFieldbus
                 }
                 else if (this is Segment)
                 {
-                    nodeArray3 = GetChildren();
-                    if (nodeArray3 != null)
+                    devices = GetChildren();
+                    if (devices != null)
                     {
-                        for (int num5 = 0; num5 < nodeArray3.Length; num5++)
+                        for (int i = 0; i < devices.Length; i++)
                         {
-                            item = FindBlock((Device)nodeArray3[num5], name);
+                            item = FindBlock((Device)devices[i], name);
                             if (item != null)
                             {
                                 list.Add(item);
@@ -904,7 +904,7 @@ namespace Velledex.FoundationFieldbus
         {
             get
             {
-                return (int) size;
+                return size;
             }
         }
 
@@ -912,7 +912,7 @@ namespace Velledex.FoundationFieldbus
         {
             get
             {
-                return (int) size;
+                return size;
             }
         }
 
@@ -969,15 +969,15 @@ namespace Velledex.FoundationFieldbus
                     }
                     else if (Size == 2)
                     {
-                        return IPAddress.NetworkToHostOrder((Int16)breader.ReadInt16());
+                        return IPAddress.NetworkToHostOrder(breader.ReadInt16());
                     }
                     else if (Size == 4)
                     {
-                        return IPAddress.NetworkToHostOrder((Int32)breader.ReadInt32());
+                        return IPAddress.NetworkToHostOrder(breader.ReadInt32());
                     }
                     else if (Size == 8)
                     {
-                        return IPAddress.NetworkToHostOrder((Int64)breader.ReadInt64());
+                        return IPAddress.NetworkToHostOrder(breader.ReadInt64());
                     }
                 }
                 else if ((type == ParameterType.Unsigned) || (type == ParameterType.Enumerated) ||
@@ -1043,7 +1043,7 @@ namespace Velledex.FoundationFieldbus
                 }
                 else if ((type == ParameterType.Time) || (type == ParameterType.Duration))
                 {
-                    Int32 msd = IPAddress.NetworkToHostOrder((Int32)breader.ReadInt32());
+                    Int32 msd = IPAddress.NetworkToHostOrder(breader.ReadInt32());
                     UInt16 lhw = 0;
                     if (Size == 6)
                     {
@@ -1077,34 +1077,34 @@ namespace Velledex.FoundationFieldbus
                 {
                     throw new ArgumentNullException("value", "Value is null in writing a Parameter value.");
                 }
-                Type type1 = value.GetType();
-                if (type == ParameterType.Boolean && type1 == typeof(bool))
+                Type valueType = value.GetType();
+                if (type == ParameterType.Boolean && valueType == typeof(bool))
                 {
                     WriteRawValue(BitConverter.GetBytes((bool)value));
                     return;
                 }
-                else if (type == ParameterType.Integer && type1 == typeof(sbyte) && Size == 1)
+                else if (type == ParameterType.Integer && valueType == typeof(sbyte) && Size == 1)
                 {
                     WriteSByte((sbyte)value);
                     return;
                 }
-                else if (type == ParameterType.Integer && type1 == typeof(short) && Size == 2)
+                else if (type == ParameterType.Integer && valueType == typeof(short) && Size == 2)
                 {
                     WriteRawValue(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int16)value)));
                     return;
                 }
-                else if (type == ParameterType.Integer && type1 == typeof(int) && Size == 4)
+                else if (type == ParameterType.Integer && valueType == typeof(int) && Size == 4)
                 {
                     WriteRawValue(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int32)value)));
                     return;
                 }
-                else if (type == ParameterType.Integer && type1 == typeof(long) && Size == 8)
+                else if (type == ParameterType.Integer && valueType == typeof(long) && Size == 8)
                 {
                     WriteRawValue(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int64)value)));
                     return;
                 }
                 else if ((type == ParameterType.Unsigned || type == ParameterType.Enumerated
-                    || type == ParameterType.BitEnumerated || type == ParameterType.Index) && type1 == typeof(byte) && Size == 1)
+                    || type == ParameterType.BitEnumerated || type == ParameterType.Index) && valueType == typeof(byte) && Size == 1)
                 {
                     byte[] ba = new byte[1];
                     ba[0] = (byte)value;
@@ -1117,71 +1117,71 @@ namespace Velledex.FoundationFieldbus
                 }
                 else if ((type == ParameterType.Unsigned || type == ParameterType.Enumerated
                     || type == ParameterType.BitEnumerated || type == ParameterType.Index)
-                    && type1 == typeof(ushort) && Size == 2)
+                    && valueType == typeof(ushort) && Size == 2)
                 {
                     WriteRawValue(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int16)(ushort)value)));
                     return;
                 }
                 else if ((type == ParameterType.Unsigned || type == ParameterType.Enumerated
                     || type == ParameterType.BitEnumerated || type == ParameterType.Index)
-                    && type1 == typeof(uint) && Size == 4)
+                    && valueType == typeof(uint) && Size == 4)
                 {
                     WriteRawValue(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int32)(uint)value)));
                     return;
                 }
                 else if ((type == ParameterType.Unsigned || type == ParameterType.Enumerated
                     || type == ParameterType.BitEnumerated || type == ParameterType.Index)
-                    && type1 == typeof(ulong) && Size == 8)
+                    && valueType == typeof(ulong) && Size == 8)
                 {
                     WriteRawValue(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int64)(ulong)value)));
                     return;
                 }
-                else if (type == ParameterType.Float && type1 == typeof(float))
+                else if (type == ParameterType.Float && valueType == typeof(float))
                 {
                     WriteRawValue(Utilities.ToBytesInNetworkOrder((float)value));
                     return;
                 }
-                else if (type == ParameterType.Double && type1 == typeof(double))
+                else if (type == ParameterType.Double && valueType == typeof(double))
                 {
                     WriteRawValue(Utilities.ToBytesInNetworkOrder((double)value));
                     return;
                 }
                 else if ((type == ParameterType.Ascii || type == ParameterType.PackedAscii
                     || type == ParameterType.Password || type == ParameterType.Euc
-                      || type == ParameterType.VisibleString) && type1 == typeof(string)
+                      || type == ParameterType.VisibleString) && valueType == typeof(string)
                          && ((string)value).Length == Size)
                 {
                     WriteRawValue(Encoding.UTF8.GetBytes((string)value));
                     return;
                 }
-                else if (type == ParameterType.OctetString && type1 == typeof(byte[])
+                else if (type == ParameterType.OctetString && valueType == typeof(byte[])
                              && ((byte[])value).Length == Size)
                 {
                     WriteRawValue((byte[])value);
                     return;
                 }
-                else if (type == ParameterType.BitString && type1 == typeof(BitArray))
+                else if (type == ParameterType.BitString && valueType == typeof(BitArray))
                 {
                     WriteRawValue(Utilities.BitStringToBytesInFmsOrder((BitArray)value, Size));
                     return;
                 }
                 else if (((type == ParameterType.Date || type == ParameterType.DateTime)
-                         && type1 == typeof(DateTime)))
+                         && valueType == typeof(DateTime)))
                 {
                     WriteRawValue(Utilities.ToBytesInNetworkOrder((DateTime)value));
                     return;
                 }
-                else if ((type == ParameterType.Time && type1 == typeof(DateTime)))
+                else if ((type == ParameterType.Time && valueType == typeof(DateTime)))
                 {
                     WriteRawValue(Utilities.TimeOfDayToBytesInNetworkOrder((DateTime)value, Size));
                     return;
                 }
-                else if ((type == ParameterType.Duration && type1 == typeof(TimeSpan)))
+                else if ((type == ParameterType.Duration && valueType == typeof(TimeSpan)))
                 {
                     WriteRawValue(Utilities.TimeDifferenceToBytesInNetworkOrder((TimeSpan)value, Size));
                     return;
                 }
-                else if ((type == ParameterType.TimeValue && type1 == typeof(DateTime)))
+                else if ((type == ParameterType.TimeValue && valueType == typeof(DateTime)))
                 {
                     WriteRawValue(Utilities.TimeValueToBytesInNetworkOrder((DateTime)value));
                     return;
@@ -1215,12 +1215,12 @@ namespace Velledex.FoundationFieldbus
         {
 			lock (SyncRoot)
 			{
-                Object f = Utilities.StringToValue(Type, Size, value, false);
-                if (f == null)
+                Object newValue = Utilities.StringToValue(Type, Size, value, false);
+                if (newValue == null)
                 {
                     throw new ArgumentException("Invalid value string in Parameter.WriteStringValue.");
                 }
-                WriteValue(f);
+                WriteValue(newValue);
 			}
         }
 
@@ -1244,7 +1244,7 @@ namespace Velledex.FoundationFieldbus
         {
             get
             {
-                return (int)size;
+                return size;
             }
         }
 

@@ -272,7 +272,7 @@ namespace Velledex.FoundationFieldbus
 			lock (SyncRoot) {
 				AddChild(new Parameter(this, "STATUS", index, 1, 1, ParameterType.Unsigned));
 				AddChild(new Parameter(this, "VALUE", index, 2, dataSize, valueType));
-				size = (short)(1 + dataSize);
+				size = 1 + dataSize;
 			}
 		}
 
@@ -318,7 +318,7 @@ namespace Velledex.FoundationFieldbus
 				AddChild(new Parameter(this, "TIMESTAMP", index, 3, 8, ParameterType.TimeValue));
 				AddChild(new Parameter(this, "SUBCODE", index, 4, 2, ParameterType.Unsigned));
 				AddChild(new Parameter(this, "VALUE", index, 5, dataSize, valueType));
-				size = (short)(12 + dataSize);
+				size = 12 + dataSize;
 			}
 		}
 
@@ -358,7 +358,7 @@ namespace Velledex.FoundationFieldbus
 				AddChild(new Parameter(this, "RELATIVE_INDEX", index, 10, 2, ParameterType.Unsigned));
 				AddChild(new Parameter(this, "UNIT_INDEX", index, 11, 2, ParameterType.Unsigned));
 
-				size += (short)(2 + dataSize + 2 + 2);
+				size += 2 + dataSize + 2 + 2;
 			}
 		}
 
@@ -414,7 +414,7 @@ namespace Velledex.FoundationFieldbus
 					AddChild(new Parameter(this, "SAMPLES_" + i, index, relIdx++, dataSize, valueType));
 				}
 
-				size = (short)(33 + (16 * dataSize));
+				size = 33 + (16 * dataSize);
 			}
 		}
 
@@ -439,7 +439,7 @@ namespace Velledex.FoundationFieldbus
 				AddChild(new Parameter(this, "TRANSDUCER_STATUS", index, 3, 1, ParameterType.Unsigned));
 				AddChild(new Parameter(this, "TRANSDUCER_VALUE", index, 4, dataSize, valueType));
 				AddChild(new Parameter(this, "SIMULATE_EN/DISABLE", index, 5, 1, ParameterType.Unsigned));
-				size = (short)(1 + dataSize + 1 + dataSize + 1);
+				size = 1 + dataSize + 1 + dataSize + 1;
 			}
 		}
 		private void Test()
@@ -813,7 +813,7 @@ namespace Velledex.FoundationFieldbus
 								string paramName = System.Enum.GetName(typeof(ParameterType), (int)ddReference);			
 								
 								// add the child node to this node
-								AddChild(new Parameter(this, (string)paramName, index, (short)(i + 1), (sbyte)dataSize, ddReference));
+								AddChild(new Parameter(this, paramName, index, i + 1, (sbyte)dataSize, ddReference));
 
 								// account for size in ourselves
 								size += dataSize;
