@@ -84,7 +84,7 @@ namespace Velledex.FoundationFieldbus
             this.m_node = sma.getNode();
             this.m_deviceId = sma.DeviceId;
 
-            if ((((IFdaDevice)this).LinkId == 0) || (((IPhysicalDevice)this).Address == 0)) 
+            if ((((IFdaDevice)this).LinkId == 0) || (Address == 0)) 
                 throw new ArgumentException(String.Format("Can not create Device from Annuncication message, FDA Address (hex): 0x{0:X2}", sma.getFdaAddress().ToString())); 
         }
 
@@ -182,7 +182,7 @@ namespace Velledex.FoundationFieldbus
         {
             lock (SyncRoot)
             {
-                SMServices.Instance.SetAddress(this, (byte)newAddress);
+                SMServices.Instance.SetAddress(this, newAddress);
             }
         }
 		
@@ -316,7 +316,7 @@ namespace Velledex.FoundationFieldbus
 
             lock (SyncRoot)
 			{
-                Vfd mib = new Vfd((IFdaDevice)this, "Bogus MIB VFD Tag", 0);
+                Vfd mib = new Vfd(this, "Bogus MIB VFD Tag", 0);
                 bool bStatus = false;
 
                 try

@@ -39,7 +39,7 @@ namespace Velledex.FoundationFieldbus
         /// <summary>
         /// Commissiong flag.
         /// </summary>
-        private bool bCommissiong;
+        private bool bCommissioning;
         /// <summary>
         /// Wait count.
         /// </summary>
@@ -57,7 +57,7 @@ namespace Velledex.FoundationFieldbus
         /// </summary>
         private Thread worker;
 
-        private DeviceCommissioner(Device d, FdaResponse resp, string newTag, byte newAddress, bool bCommissiong)
+        private DeviceCommissioner(Device d, FdaResponse resp, string newTag, byte newAddress, bool bCommissioning)
         {
             devParent = (Segment)d.Parent;
             device = d;
@@ -66,7 +66,7 @@ namespace Velledex.FoundationFieldbus
             oldPath = d.GetPath();
             this.newTag = newTag;
             this.newAddress = newAddress;
-            this.bCommissiong = bCommissiong;
+            this.bCommissioning = bCommissioning;
             worker = new Thread(new ThreadStart(Commission));
             worker.Name = oldPath + " thread Commission";
             worker.Start();
@@ -76,9 +76,9 @@ namespace Velledex.FoundationFieldbus
         /// Commission device with a new PD Tag and new Address.
         /// </summary>
         /// <param name="d">Device to be commissioned</param>
-        /// <param name="bCommissiong">true for commissioning assigns a permanent address</param>
+        /// <param name="bCommissioning">true for commissioning assigns a permanent address</param>
         /// <returns>Result of the command.</returns>
-        internal static CmdResult CommissionDevice(Device d, bool bCommissiong)
+        internal static CmdResult CommissionDevice(Device d, bool bCommissioning)
         {
             if (d == null)
                 throw new ArgumentException("Device is null.");
@@ -86,10 +86,9 @@ namespace Velledex.FoundationFieldbus
             {
                 string newTag = (d.Name.Equals("--- NO TAG ---")) ? d.DeviceId : d.Name;
                 FdaResponse resp = new FdaResponse(COMMISSION_TIMEOUT);
-                DeviceCommissioner dc = new DeviceCommissioner(d, resp, newTag, 0, bCommissiong);
+                DeviceCommissioner dc = new DeviceCommissioner(d, resp, newTag, 0, bCommissioning);
                 dc.bStatus = resp.GetResponse();
-                CmdResult status = dc.GetStatus();
-                return status;
+                return dc.GetStatus();
             }
         }
 
@@ -112,8 +111,7 @@ namespace Velledex.FoundationFieldbus
                 FdaResponse resp = new FdaResponse(COMMISSION_TIMEOUT);
                 DeviceCommissioner dc = new DeviceCommissioner(d, resp, newPDTag, newAddress, true);
                 dc.bStatus = resp.GetResponse();
-                CmdResult status = dc.GetStatus();
-                return status;
+                return dc.GetStatus();
             }
         }
 
@@ -138,9 +136,9 @@ namespace Velledex.FoundationFieldbus
             string errMsg       = null;
             bool bSuccess       = false;
             long startTicks     = DateTime.Now.Ticks;
-            long finishTicks    = startTicks;
+            long elapsedTime    = startTicks;
             string errAction    = "";
-            string errAction2   = "";
+            string failedAction = "";
             string oldPath      = this.oldPath;
 
             try
@@ -150,10 +148,10 @@ namespace Velledex.FoundationFieldbus
                 int oldAddress  = device.Address;
 
                 waitCount       = 0;
-                errAction       = (bCommissiong) ? "setting device to a permanent address: " : "setting device to a default address: ";
-                errAction2      = "Failed " + errAction;
+                errAction       = (bCommissioning) ? "setting device to a permanent address: " : "setting device to a default address: ";
+                failedAction    = "Failed " + errAction;
 
-                if (bCommissiong)
+                if (bCommissioning)
                 {
                     if (String.Compare(oldTag, newTag, true) != 0)
                     {
@@ -162,14 +160,14 @@ namespace Velledex.FoundationFieldbus
                             Device tagExisted = (Device)devParent.GetChild(newTag);
                             if (tagExisted != null)
                             {
-                                errMsg = errAction2 + oldPath + ". Duplicate Device PD Tag.";
+                                errMsg = failedAction + oldPath + ". Duplicate Device PD Tag.";
                                 return;
                             }
                             device.ClearPdTag();
                             WaitForDevice(oldID, "--- NO TAG ---", false, oldAddress);
                             if (device == null)
                             {
-                                errMsg = errAction2 + oldPath + ". Timeout waiting device come back after Clear PD Tag.";
+                                errMsg = failedAction + oldPath + ". Timeout waiting device come back after Clear PD Tag.";
                                 return;
                             }
                         }
@@ -177,7 +175,7 @@ namespace Velledex.FoundationFieldbus
                         WaitForDevice(oldID, newTag, false, oldAddress);
                         if (device == null)
                         {
-                            errMsg = errAction2 + oldPath + ". Timeout waiting device come back after Set PD Tag.";
+                            errMsg = failedAction + oldPath + ". Timeout waiting device come back after Set PD Tag.";
                             return;
                         }
                     }
@@ -195,15 +193,15 @@ namespace Velledex.FoundationFieldbus
                             WaitForDevice(oldID, oldTag, false, newNodeAddress);
                             if (device == null)
                             {
-                                errMsg = errAction2 + oldPath + ". Timeout waiting device come back after Set Node Address.";
+                                errMsg = failedAction + oldPath + ". Timeout waiting device come back after Set Node Address.";
                                 return;
                             }
                         }
                         else
                         {
-                            errMsg = errAction2 + oldPath + ". No address available in this segment.";
-                            finishTicks = (DateTime.Now.Ticks - startTicks)/TimeSpan.TicksPerMillisecond;
-                            Logger.LogMsg(LogLevel.Info, errMsg + " processing time: " + finishTicks + " ms.");
+                            errMsg = failedAction + oldPath + ". No address available in this segment.";
+                            elapsedTime = (DateTime.Now.Ticks - startTicks)/TimeSpan.TicksPerMillisecond;
+                            Logger.LogMsg(LogLevel.Info, errMsg + " processing time: " + elapsedTime + " ms.");
                             return;
                         }
                     }
@@ -216,7 +214,7 @@ namespace Velledex.FoundationFieldbus
                             WaitForDevice(oldID, oldTag, true, 0);
                             if (device == null)
                             {
-                                errMsg = errAction2 + oldPath + ". Timeout waiting device come back after Clear Node Address.";
+                                errMsg = failedAction + oldPath + ". Timeout waiting device come back after Clear Node Address.";
                                 return;
                             }
                         }
@@ -226,7 +224,7 @@ namespace Velledex.FoundationFieldbus
                         WaitForDevice(oldID, "--- NO TAG ---", true, 0);
                         if (device == null)
                         {
-                            errMsg = errAction2 + oldPath + ". Timeout waiting device come back after Clear PD Tag.";
+                            errMsg = failedAction + oldPath + ". Timeout waiting device come back after Clear PD Tag.";
                             return;
                         }
                     }
@@ -235,30 +233,30 @@ namespace Velledex.FoundationFieldbus
             }
             catch(ThreadStateException)
             {
-                errMsg = errAction2 + oldPath + ". Commission Thread exited.";
+                errMsg = failedAction + oldPath + ". Commission Thread exited.";
             }
             catch(NotSupportedException e)
             {
-                errMsg = errAction2 + oldPath + ". Error: " + e.Message;
+                errMsg = failedAction + oldPath + ". Error: " + e.Message;
             }
             catch (FieldbusException e)
             {
-                errMsg = errAction2 + oldPath + ". Error: " + e.Message;
+                errMsg = failedAction + oldPath + ". Error: " + e.Message;
             }
             catch (FieldbusDuplicateNameException e)
             {
-                errMsg = errAction2 + oldPath + ". Error: " + e.Message;
+                errMsg = failedAction + oldPath + ". Error: " + e.Message;
             }
             catch (ArgumentException e)
             {
-                errMsg = errAction2 + oldPath + ". Error: " + e.Message;
+                errMsg = failedAction + oldPath + ". Error: " + e.Message;
             }
             finally
             {
                 if (!bSuccess)
                 {
                     if (errMsg == null)
-                        errMsg = errAction2 + oldPath + ". Unknown error.";
+                        errMsg = failedAction + oldPath + ". Unknown error.";
                     rsp.SetResponse(false, errMsg);
                     Logger.LogMsg(LogLevel.Error, errMsg);
                 }
@@ -267,10 +265,10 @@ namespace Velledex.FoundationFieldbus
                     rsp.SetResponse(true);
                 }
             }
-            finishTicks = (DateTime.Now.Ticks - startTicks)/TimeSpan.TicksPerSecond;
+            elapsedTime = (DateTime.Now.Ticks - startTicks)/TimeSpan.TicksPerSecond;
             if (errMsg == null)
                 errMsg = errAction + oldPath;
-            Logger.LogMsg(LogLevel.Info, errMsg + " processing time: " + finishTicks + " seconds.");
+            Logger.LogMsg(LogLevel.Info, errMsg + " processing time: " + elapsedTime + " seconds.");
         }
 
         /// <summary>

@@ -138,7 +138,7 @@ namespace Velledex.FoundationFieldbus
 		/// <value>Device Type as 4 character hex string value.</value>
 		private string DeviceString
 		{
-			get { return Utilities.MakeHexString((int) devType, 4);  }
+			get { return Utilities.MakeHexString(devType, 4);  }
 		}
 		/// <summary>
 		/// Device Revision as 4 chracter hex string value with two leading 0's

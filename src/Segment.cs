@@ -44,7 +44,7 @@ namespace Velledex.FoundationFieldbus
 
         private object SyncRoot = new Object();
 
-        internal Segment(SmAnnunciation sma, Host parent) : base((string)(sma.PdTag + "-" + sma.getLinkId()), parent)
+        internal Segment(SmAnnunciation sma, Host parent) : base(sma.PdTag + "-" + sma.getLinkId(), parent)
         {
             sma_Value = sma.ToString();
             m_linkId = sma.getLinkId();
@@ -262,7 +262,7 @@ namespace Velledex.FoundationFieldbus
                 Device d = this.FindDeviceById(device.DeviceId);
                 if (d != null)
                 {
-                    RemoveChild((Node)d);
+                    RemoveChild(d);
                     if (!device.Equals(d))
                     {
                         LiveList.Instance.Update(d, ChangeType.Deleted);
@@ -272,7 +272,7 @@ namespace Velledex.FoundationFieldbus
                 d = this.FindDevice(device.Address);
                 if (d != null)
                 {
-                    RemoveChild((Node)d);
+                    RemoveChild(d);
                     if (!device.Equals(d))
                     {
                         LiveList.Instance.Update(d, ChangeType.Deleted);
@@ -389,14 +389,14 @@ namespace Velledex.FoundationFieldbus
 
         public string Get_Details()
         {
-            string Market;
+            string deviceId;
 
-            Market = "";
+            deviceId = "";
             lock (SyncRoot)
             {
                 if (!((Host)this.Parent).IsLocal)
                 {
-                    Market = "";
+                    deviceId = "";
                 }
 
                 try
@@ -413,7 +413,7 @@ namespace Velledex.FoundationFieldbus
                             br.BaseStream.Position = 0;
 
                             m_node = br.ReadByte();
-                            Market = Encoding.UTF8.GetString(br.ReadBytes(32)).Trim();
+                            deviceId = Encoding.UTF8.GetString(br.ReadBytes(32)).Trim();
                         }
                         finally
                         {
@@ -427,12 +427,12 @@ namespace Velledex.FoundationFieldbus
                             }
                         }
                     }
-                    return Market;
+                    return deviceId;
                 }
                 catch (FieldbusException ex)
                 {
                     Logger.LogMsg(LogLevel.Error, "Segment update initial values has FieldbusException exception:" + ex.Message);
-                    return Market;
+                    return deviceId;
                 }
             }
         }
@@ -592,7 +592,7 @@ namespace Velledex.FoundationFieldbus
                 throw new FieldbusException(string.Format(
                     "Failed to get segment statistic. {0} is not initialized.", this.Name));
             }
-            DiagnosticsEntry[] statistisEntries = null;
+            DiagnosticsEntry[] statisticsEntries = null;
 
             byte[] buff = Mibvfd.Read(index);
             if (buff != null)
@@ -606,7 +606,7 @@ namespace Velledex.FoundationFieldbus
 
                     br.BaseStream.Position = 0;
                     int number = IPAddress.NetworkToHostOrder(br.ReadInt32());
-                    statistisEntries = new DiagnosticsEntry[number];
+                    statisticsEntries = new DiagnosticsEntry[number];
                     for (int i = 0; i < number; i++)
                     {
                         ushort nameSize = (ushort)(IPAddress.NetworkToHostOrder((short)br.ReadUInt16()));
@@ -618,7 +618,7 @@ namespace Velledex.FoundationFieldbus
                             ushort size = (ushort)(IPAddress.NetworkToHostOrder((short)br.ReadUInt16()));
                             values[j] = Encoding.UTF8.GetString(br.ReadBytes(size));
                         }
-                        statistisEntries[i] = new DiagnosticsEntry(statisticsName, values);
+                        statisticsEntries[i] = new DiagnosticsEntry(statisticsName, values);
                     }
                 }
                 finally
@@ -634,7 +634,7 @@ namespace Velledex.FoundationFieldbus
                     }
                 }
             }
-            return statistisEntries;
+            return statisticsEntries;
         }
 
         private void ClearStatistic(uint index)
@@ -1107,8 +1107,8 @@ namespace Velledex.FoundationFieldbus
         {
             lock (SyncRoot)
             {
-                int avalue = Cfg770.GetNumberOfUnpolledNodes(this.SerialNumber);
-                if (avalue != value)
+                int configuredValue = Cfg770.GetNumberOfUnpolledNodes(this.SerialNumber);
+                if (configuredValue != value)
                 {
                     Cfg770.SetNumberOfUnpolledNodes(this.SerialNumber, value);
                     Cfg770.Restart770Server();
@@ -1365,16 +1365,16 @@ namespace Velledex.FoundationFieldbus
                         "Failed to get available device node addresses, {0}'s Address is not initialized.", this.Name));
                 }
 
-                byte[] tempB = Mibvfd.GetUnpolledNodesInfo();
-                if (tempB == null)
+                byte[] unpolledNodesInfo = Mibvfd.GetUnpolledNodesInfo();
+                if (unpolledNodesInfo == null)
                 {
                     throw new FieldbusException(string.Format(
                         "Failed to get {0}'s unpolled nodes information.", this.Name));
                 }
                 Device[] devices = this.GetDevices();
 
-                byte first = tempB[0];
-                byte last = (byte)(tempB[0] + tempB[1]);
+                byte first = unpolledNodesInfo[0];
+                byte last = (byte)(unpolledNodesInfo[0] + unpolledNodesInfo[1]);
                 List<byte> available = new List<byte>();
 
                 int deviceCount = 0;
@@ -1575,7 +1575,7 @@ namespace Velledex.FoundationFieldbus
             for (int i = 0; i < devices.Length; i++)
             {
                 bool found = false;
-                address = (byte)((IPhysicalDevice)devices[i]).Address;
+                address = (byte)devices[i].Address;
                 for (int j = 0; j < this.Nodes.Length; j++)
                 {
                     if (address == this.Nodes[j])
@@ -1700,7 +1700,7 @@ namespace Velledex.FoundationFieldbus
         /// <returns></returns>
         public override int GetHashCode()
         {
-            return (int)(((IFdaDevice)this).LinkId + this.Address + this.Name.GetHashCode());
+            return ((IFdaDevice)this).LinkId + this.Address + this.Name.GetHashCode();
         }
 
         #endregion
