@@ -89,9 +89,7 @@ namespace Velledex.FoundationFieldbus
         {
             lock (SyncRoot)
             {
-                bool bContainSession = ContainSession(hostName);
-
-                if (!bContainSession)
+                if (!ContainSession(hostName))
                 {
                     try
                     {

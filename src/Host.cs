@@ -28,7 +28,7 @@ namespace Velledex.FoundationFieldbus
         ushort m_deviceIndex;
         byte m_smkState;
         byte m_deviceType;
-        ushort[] m_h1;
+        ushort[] m_h1LinkIds;
         byte[] m_h1VersNo;
 
         internal Host(SmAnnunciation sma)
@@ -37,7 +37,7 @@ namespace Velledex.FoundationFieldbus
             m_linkId = sma.getLinkId();
             m_node = sma.getNode();
 
-            if (((IFdaDevice)this).LinkId != 0 || ((IPhysicalDevice)this).Address != 0)
+            if (((IFdaDevice)this).LinkId != 0 || Address != 0)
             {
                 throw new ArgumentException(String.Format("Can not create host from Annunciation message, fda: 0x{0:X2}.", sma.getFdaAddress().ToString()));
             }
@@ -53,11 +53,11 @@ namespace Velledex.FoundationFieldbus
             m_maxDeviceIndex = sma.MaxDeviceIndex;
 
             uint[] h1 = sma.VersionNumber;
-            m_h1 = new ushort[h1.Length];
+            m_h1LinkIds = new ushort[h1.Length];
             m_h1VersNo = new byte[h1.Length];
             for (int i = 0; i < h1.Length; i++)
             {
-                m_h1[i] = (ushort)(h1[i] >> 16);
+                m_h1LinkIds[i] = (ushort)(h1[i] >> 16);
                 m_h1VersNo[i] = (byte)h1[i];
             }
 
@@ -149,8 +149,8 @@ namespace Velledex.FoundationFieldbus
 
         internal ushort[] H1LinkIds
         {
-            get { return m_h1; }
-            private set { m_h1 = value; }
+            get { return m_h1LinkIds; }
+            private set { m_h1LinkIds = value; }
         }
 
         internal byte[] H1LinkVersNo
@@ -268,18 +268,18 @@ namespace Velledex.FoundationFieldbus
 
             for (int i = 0; i < segments.Length; i++)
             {
-                bool b = false;
-                IFdaDevice s = (IFdaDevice)segments[i];
+                bool found = false;
+                IFdaDevice s = segments[i];
                 ushort linkId = s.LinkId;
                 for (int j = 0; j < H1LinkIds.Length; j++)
                 {
                     if (linkId == H1LinkIds[j])
                     {
-                        b = true;
+                        found = true;
                         break;
                     }
                 }
-                if (!b)
+                if (!found)
                 {
                     RemoveChild(segments[i]);
                     deletedSegments.Add(segments[i]);
@@ -391,7 +391,7 @@ namespace Velledex.FoundationFieldbus
         public override string ToString()
         {
             return "Device, LinkId=" + ((IFdaDevice)this).LinkId
-                + ", Node=" + ((IPhysicalDevice)this).Address
+                + ", Node=" + Address
                 + ", PD Tag=" + Name
                 + ", deviceId=" + DeviceId;
         }
@@ -404,14 +404,14 @@ namespace Velledex.FoundationFieldbus
                 return false;
 
             return ((((IFdaDevice)host).LinkId == ((IFdaDevice)this).LinkId)
-                && (host.Address.Equals(((IPhysicalDevice)this).Address))
+                && (host.Address.Equals(Address))
                 && (host.DeviceId.Equals(DeviceId))
                 && (host.Name.Equals(Name)));
         }
 
         public override int GetHashCode()
         {
-            return ((IFdaDevice)this).LinkId + ((IPhysicalDevice)this).Address + Name.GetHashCode();
+            return ((IFdaDevice)this).LinkId + Address + Name.GetHashCode();
         }
     }
 }

@@ -193,20 +193,20 @@ public sealed class LiveList
         int childCount = 0;
         if (parentCount > 0)
         {
-            Segment[] arr1 = new Segment[parentCount];
-            host.Children.CopyTo(arr1, 0);
-            for (int i = 0; i < arr1.Length; i++)
+            Segment[] segments = new Segment[parentCount];
+            host.Children.CopyTo(segments, 0);
+            for (int i = 0; i < segments.Length; i++)
             {
-                LiveListEventArgs info = new LiveListEventArgs(arr1[i], ChangeType.Added);
+                LiveListEventArgs info = new LiveListEventArgs(segments[i], ChangeType.Added);
                 LiveListChanges(this, info);
-                childCount = arr1[i].Children.Count;
+                childCount = segments[i].Children.Count;
                 if (childCount > 0)
                 {
-                    Device[] arr2 = new Device[childCount];
-                    arr1[i].Children.CopyTo(arr2, 0);
-                    for (int j = 0; j < arr2.Length; j++)
+                    Device[] devices = new Device[childCount];
+                    segments[i].Children.CopyTo(devices, 0);
+                    for (int j = 0; j < devices.Length; j++)
                     {
-                        info = new LiveListEventArgs(arr2[j], ChangeType.Added);
+                        info = new LiveListEventArgs(devices[j], ChangeType.Added);
                         LiveListChanges(this, info);
                     }
                 }
@@ -224,22 +224,22 @@ public sealed class LiveList
         LiveListEventArgs info = null;
         if (parentCount > 0)
         {
-            Segment[] arr1 = new Segment[parentCount];
-            host.Children.CopyTo(arr1, 0);
-            for (int i = 0; i < arr1.Length; i++)
+            Segment[] segments = new Segment[parentCount];
+            host.Children.CopyTo(segments, 0);
+            for (int i = 0; i < segments.Length; i++)
             {
-                childCount = arr1[i].Children.Count;
+                childCount = segments[i].Children.Count;
                 if (childCount > 0)
                 {
-                    Device[] arr2 = new Device[childCount];
-                    arr1[i].Children.CopyTo(arr2, 0);
-                    for (int j = 0; j < arr2.Length; j++)
+                    Device[] devices = new Device[childCount];
+                    segments[i].Children.CopyTo(devices, 0);
+                    for (int j = 0; j < devices.Length; j++)
                     {
-                        info = new LiveListEventArgs(arr2[j], ChangeType.Deleted);
+                        info = new LiveListEventArgs(devices[j], ChangeType.Deleted);
                         LiveListChanges(this, info);
                     }
                 }
-                info = new LiveListEventArgs(arr1[i], ChangeType.Deleted);
+                info = new LiveListEventArgs(segments[i], ChangeType.Deleted);
                 LiveListChanges(this, info);
             }
         }
@@ -268,8 +268,7 @@ internal static class LiveListUpdater
     internal static IFormatProvider GetNumberFormatProvider()
     {
         CultureInfo ci = new CultureInfo("en-US", false);
-        NumberFormatInfo nfi = (NumberFormatInfo)ci.GetFormat(typeof(NumberFormatInfo));
-        return nfi;
+        return (NumberFormatInfo)ci.GetFormat(typeof(NumberFormatInfo));
     }
     internal static string LoadResourceString(string name)
     {
@@ -338,7 +337,6 @@ internal static class LiveListUpdater
             {
                 if (msg.getNode() == 0 && msg.getLinkId() == 0)//it's a host msg
                 {
-                    SmAnnunciation ann = msg as SmAnnunciation;
                     Host host = (Host)Fieldbus.Instance.GetChild(msg.PdTag);
                     if (host == null)
                     {
@@ -346,7 +344,7 @@ internal static class LiveListUpdater
                     }
                     else
                     {
-                        Host newHost = new Host(ann);
+                        Host newHost = new Host(msg);
                         if (host.HseVersionNo != newHost.HseVersionNo) //host changes
                         {
                             Segment[] deletedSegs = host.Update(newHost);
@@ -428,9 +426,9 @@ internal static class LiveListUpdater
                     {
                         if (ann.getLinkId() != 0)
                         {
-                            Segment temp = new Segment(ann, host);
-                            temp.Version = host.GetH1LinkVersNo(arr[i]);
-                            UpdateDevice(temp, type);
+                            Segment segment = new Segment(ann, host);
+                            segment.Version = host.GetH1LinkVersNo(arr[i]);
+                            UpdateDevice(segment, type);
                         }
                         else
                         {
@@ -509,11 +507,11 @@ internal static class LiveListUpdater
                 {
                     Logger.LogMsg(LogLevel.Error, "LiveList Updater failed to update Segment: " + child.Name +
                         ". FieldbusException: " + e.Message);
-                    Device temp = seg.FindDevice(arr[i]);
-                    if (temp != null)
+                    Device device = seg.FindDevice(arr[i]);
+                    if (device != null)
                     {
-                        UpdateDevice(temp, ChangeType.Deleted);
-                        seg.RemoveChild(temp);
+                        UpdateDevice(device, ChangeType.Deleted);
+                        seg.RemoveChild(device);
                     }
                 }
                 if (send && annMsg != null)
@@ -574,8 +572,8 @@ internal static class LiveListUpdater
                 return;
             }
             Segment seg = head.GetSegment(fDev.LinkId);
-            if (seg == null || seg.GetH1NodeVersNo((byte)((IPhysicalDevice)dev).Address) != dev.Version ||
-                seg.IsNodeUpToDate((byte)((IPhysicalDevice)dev).Address))
+            if (seg == null || seg.GetH1NodeVersNo((byte)dev.Address) != dev.Version ||
+                seg.IsNodeUpToDate((byte)dev.Address))
             {
                 Logger.LogMsg(LogLevel.Info, "UpdateDevice Device: " + dev.Name + ", Segment has been deleted.");
                 return;
