@@ -227,7 +227,7 @@ namespace Velledex.FoundationFieldbus
 		/// <returns></returns>
 		public uint SendMsg(FdaMsg msg, FdaResponse src)
 		{
-            uint tmp;
+            uint sentInvokeId;
             lock (SyncRoot)
             {
                 msg.MsgNumber = msgNum++;
@@ -240,7 +240,7 @@ namespace Velledex.FoundationFieldbus
             try
             {
                 WriteMsg(msg);
-                tmp = msg.InvokeId;
+                sentInvokeId = msg.InvokeId;
             }
             catch (SocketException)
             {
@@ -264,7 +264,7 @@ namespace Velledex.FoundationFieldbus
                 }
                 throw;
             }
-            return tmp;
+            return sentInvokeId;
 		}
 
         /// <summary>

@@ -370,7 +370,7 @@ abstract class FdaMsg
       {
       int cnfmTypeSvcId = (protocolId << 16) | ((serviceId & 0xff) << 8) ;
       if (cnfmFlag)
-        cnfmTypeSvcId += (int)cnfmMsgType;
+        cnfmTypeSvcId += cnfmMsgType;
       
       switch (cnfmTypeSvcId)
         {
@@ -586,10 +586,10 @@ abstract class FdaMsg
     outBuffer.Write (protType);
 
     // service & cnfm flag
-    byte svcId = (byte)serviceId;
+    byte svcId = serviceId;
     if (cnfmFlag)
       {
-      svcId |= (byte)CNFM_FLAG_BIT;
+      svcId |= CNFM_FLAG_BIT;
       }
     outBuffer.Write (svcId);
 
@@ -774,9 +774,7 @@ abstract class FdaMsg
       }
     bytesToRead -= (uint)length;
 
-    byte[] buf = new byte[length];
-    buf = inBuffer.ReadBytes (length);
-    return buf;
+    return inBuffer.ReadBytes (length);
     }
 
   /// <summary>

@@ -12,7 +12,7 @@ namespace Velledex.FoundationFieldbus
         public FmsAcknowledgeEventNotificationRsp()
         {
             protocolId = 3;
-            cnfmMsgType = 1;
+            cnfmMsgType = RESPONSE_MESSAGE;
             cnfmFlag = true;
             serviceId = 25; // ACK_C_EVENT
             Name = "FmsAcknowledgeEventNotificationReq";

@@ -134,7 +134,7 @@ class SmAnnunciation : FdaMsg
     
     for (int i = 0; i < 4; i++)
       {
-      myIp[i] = (int)((opIpAddr[i + 12] < 0) ? opIpAddr[i + 12] + 256 : opIpAddr[i + 12]);
+      myIp[i] = (opIpAddr[i + 12] < 0) ? opIpAddr[i + 12] + 256 : opIpAddr[i + 12];
       }
 
     ipStr = myIp[0].ToString () + "." + myIp[1].ToString () + "." + myIp[2].ToString () + "." + myIp[3].ToString ();

@@ -26,7 +26,7 @@ namespace Velledex.FoundationFieldbus
         public SmSetAssignmentInfoReq()
 		{
 			protocolId = 2;
-			cnfmMsgType = 0;
+			cnfmMsgType = REQUEST_MESSAGE;
 			cnfmFlag = true;
 			serviceId = 14;
 			Name = "SmSetAssignmentInfoReq";

@@ -82,8 +82,7 @@ namespace Velledex.FoundationFieldbus
             MemoryStream mstream = null;
             BinaryReader breader = null;
 
-            Byte[] totalBuf = new Byte[5120];  // It is not allowed to send messages longer than 5120 bytes.
-            FdaMsg msg = null;
+            Byte[] totalBuf = new Byte[FdaMsg.MAX_MSG_SIZE];  // It is not allowed to send messages longer than 5120 bytes.
 
             try
             {
@@ -97,8 +96,7 @@ namespace Velledex.FoundationFieldbus
                 breader = new BinaryReader(mstream);
                 breader.BaseStream.Position = 0;
 
-                msg = FdaMsg.ReceiveMsg(breader);
-                return msg;
+                return FdaMsg.ReceiveMsg(breader);
             }
             catch (SocketException e)
             {
