@@ -117,7 +117,7 @@ namespace Velledex.FoundationFieldbus
                 // We need to load values
                 if (smAgentStartOd == 0)
                 {
-                    ReadSMDiretory();
+                    ReadSMDirectory();
                 }
                 return smAgentStartOd;
             }
@@ -130,7 +130,7 @@ namespace Velledex.FoundationFieldbus
                 // We need to load values
                 if (syncAndScheduleStartOd == 0)
                 {
-                    ReadSMDiretory();
+                    ReadSMDirectory();
                 }
                 return syncAndScheduleStartOd;
             }
@@ -174,9 +174,9 @@ namespace Velledex.FoundationFieldbus
         }
 
         /// <summary>
-        /// This method reads the SM Diretory and obtains the SM Agent and Sync and Schedule start ODs
+        /// This method reads the SM Directory and obtains the SM Agent and Sync and Schedule start ODs
         /// </summary>
-        void ReadSMDiretory()
+        void ReadSMDirectory()
         {
             lock (SyncRoot)
             {
@@ -287,7 +287,7 @@ namespace Velledex.FoundationFieldbus
                             BinaryReader br = null;
                             byte chNumber = 0;
                             uint goodMsgsSent = 0, goodMsgsRecv = 0;
-                            UInt16 jabberFaults = 0, internAndJabberFaults = 0, endActvityBeforeEndData = 0;
+                            UInt16 jabberFaults = 0, internAndJabberFaults = 0, endActivityBeforeEndData = 0;
                             for (int i = 0; i < numberOfMmeComposites; i++)
                             {
                                 buff = vfd.Read(index + (uint)i);
@@ -313,7 +313,7 @@ namespace Velledex.FoundationFieldbus
                                             goodMsgsRecv = (uint)IPAddress.NetworkToHostOrder((Int32)br.ReadUInt32());
                                             jabberFaults = (UInt16)IPAddress.NetworkToHostOrder((Int16)br.ReadUInt16());
                                             internAndJabberFaults = (UInt16)IPAddress.NetworkToHostOrder((Int16)br.ReadUInt16());
-                                            endActvityBeforeEndData = (UInt16)IPAddress.NetworkToHostOrder((Int16)br.ReadUInt16());
+                                            endActivityBeforeEndData = (UInt16)IPAddress.NetworkToHostOrder((Int16)br.ReadUInt16());
 
                                             DiagnosticsEntry[] entries = new DiagnosticsEntry[MmeWireStatsEntries.Length];
                                             entries[0] = new DiagnosticsEntry(MmeWireStatsEntries[0], chNumber.ToString());
@@ -321,10 +321,9 @@ namespace Velledex.FoundationFieldbus
                                             entries[2] = new DiagnosticsEntry(MmeWireStatsEntries[2], goodMsgsRecv.ToString());
                                             entries[3] = new DiagnosticsEntry(MmeWireStatsEntries[3], jabberFaults.ToString());
                                             entries[4] = new DiagnosticsEntry(MmeWireStatsEntries[4], internAndJabberFaults.ToString());
-                                            entries[5] = new DiagnosticsEntry(MmeWireStatsEntries[5], endActvityBeforeEndData.ToString());
+                                            entries[5] = new DiagnosticsEntry(MmeWireStatsEntries[5], endActivityBeforeEndData.ToString());
 
-                                            MMeWireStatistics stat = new MMeWireStatistics(entries);
-                                            stats.Add(stat);
+                                            stats.Add(new MMeWireStatistics(entries));
                                         }
                                     }
                                     finally
@@ -396,11 +395,11 @@ namespace Velledex.FoundationFieldbus
                     // 8 elements ignoring elemt zero which is the number of elements contained
 
                     int position = DLMELinkMasterStartOd + 1;
-                    ParameterRecord parDlmeBasicInfo = vfd.GetParameterRecord(position, LINK_MASTER_INFO_DATATYPE);
-                    if (parDlmeBasicInfo != null)
+                    ParameterRecord parDlmeLinkMasterInfo = vfd.GetParameterRecord(position, LINK_MASTER_INFO_DATATYPE);
+                    if (parDlmeLinkMasterInfo != null)
                     {
                         // Let the parameter to do the read
-                        ret = parDlmeBasicInfo.ReadValues();
+                        ret = parDlmeLinkMasterInfo.ReadValues();
                     }
                 }
             }
@@ -496,7 +495,7 @@ namespace Velledex.FoundationFieldbus
                     }
                 }
             }
-            return initTime.AddMilliseconds((double)bkTime);
+            return initTime.AddMilliseconds(bkTime);
         }
 
         internal uint GetMacroCycle()
@@ -552,7 +551,7 @@ namespace Velledex.FoundationFieldbus
             {
                 // Get info from the configured parameter now
                 data = GetConfiguredLinkSettings();
-                if (data != null && data.Length == (int)DLME_LINK_SETTING_ELEMENTS)
+                if (data != null && data.Length == DLME_LINK_SETTING_ELEMENTS)
                 {
                     // pNodeBugAdjust is the forth element
                     // pNodeToWantToken is the seven element

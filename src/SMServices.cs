@@ -125,9 +125,9 @@ namespace Velledex.FoundationFieldbus
                     Logger.LogMsg(LogLevel.Info, "SMServices is creating a connection to listen HSE annunciation messages");                   
 
                     bool findValidIpAddr = false;
-                    bool isHseRemoteAccessable = Cfg770.IsHseRemoteAccess();
+                    bool isHseRemoteAccessible = Cfg770.IsHseRemoteAccess();
 
-                    if (NetworkInterface.GetIsNetworkAvailable() && isHseRemoteAccessable)
+                    if (NetworkInterface.GetIsNetworkAvailable() && isHseRemoteAccessible)
                     {
                         NetworkInterface[] nics = NetworkInterface.GetAllNetworkInterfaces();
 
@@ -334,10 +334,9 @@ namespace Velledex.FoundationFieldbus
             SmFindTagQuery sm = new SmFindTagQuery();
             sm.InvokeIdInTrlr = true;
             IFdaDevice device = (IFdaDevice)d;
-            sm.setFdaAddress(device.LinkId, (byte)((IPhysicalDevice)d).Address, SMServices.SMK_SERVER_SELECTOR);
+            sm.setFdaAddress(device.LinkId, (byte)d.Address, SMServices.SMK_SERVER_SELECTOR);
             sm.QueryType = VFD_TAG_QUERY;
-            byte[] reserved = new byte[3] { 0x00, 0x00, 0x00 }; // This is reserved, must be 0
-            sm.Reserved = reserved;
+            sm.Reserved = new byte[3] { 0x00, 0x00, 0x00 }; // This is reserved, must be 0
             sm.Id = 0x00000000; // query for all VFD tags in a device
 
             try
@@ -389,7 +388,7 @@ namespace Velledex.FoundationFieldbus
 
             SmClearAddressReq sm = new SmClearAddressReq();
             IFdaDevice device = (IFdaDevice)d;
-            sm.setFdaAddress(device.LinkId, (byte)((IPhysicalDevice)d).Address, SMServices.SMK_SERVER_SELECTOR);
+            sm.setFdaAddress(device.LinkId, (byte)d.Address, SMServices.SMK_SERVER_SELECTOR);
 
             try
             {
@@ -431,7 +430,7 @@ namespace Velledex.FoundationFieldbus
             //This request message only can be sent to LAS or backup LAS.
             SmSetAssignmentInfoReq sm = new SmSetAssignmentInfoReq();
             IFdaDevice device = (IFdaDevice)d;
-            sm.setFdaAddress(device.LinkId, (byte)((IPhysicalDevice)d).Address, SMServices.SMK_SERVER_SELECTOR);
+            sm.setFdaAddress(device.LinkId, (byte)d.Address, SMServices.SMK_SERVER_SELECTOR);
 
             try
             {
@@ -468,7 +467,7 @@ namespace Velledex.FoundationFieldbus
 
             SmClearAssignmentInfoReq sm = new SmClearAssignmentInfoReq();
             IFdaDevice device = (IFdaDevice)d;
-            sm.setFdaAddress(device.LinkId, (byte)((IPhysicalDevice)d).Address, SMServices.SMK_SERVER_SELECTOR);
+            sm.setFdaAddress(device.LinkId, (byte)d.Address, SMServices.SMK_SERVER_SELECTOR);
 
             try
             {
@@ -522,7 +521,7 @@ namespace Velledex.FoundationFieldbus
                         
             SmSetAssignmentInfoReq sm = new SmSetAssignmentInfoReq();
             IFdaDevice device = (IFdaDevice)d;
-            sm.setFdaAddress(device.LinkId, (byte)((IPhysicalDevice)d).Address, SMServices.SMK_SERVER_SELECTOR);
+            sm.setFdaAddress(device.LinkId, (byte)d.Address, SMServices.SMK_SERVER_SELECTOR);
 
             try
             {
@@ -709,10 +708,10 @@ namespace Velledex.FoundationFieldbus
                         if (!IsStartServices)
                             break;
 
-                        long isReceived = (now - hosts[i].started) / TimeSpan.TicksPerMillisecond;
-                        if (hosts[i].hseRepeatTime * 3 < isReceived) // not receive it in x seconds
+                        long elapsedMs = (now - hosts[i].started) / TimeSpan.TicksPerMillisecond;
+                        if (hosts[i].hseRepeatTime * staleLimit < elapsedMs) // not receive it in x seconds
                         {
-                            Logger.LogMsg(LogLevel.Info, "Host:" + hosts[i].Name + ", has been elapsed:" + isReceived + " without receiving an Annunciation.");
+                            Logger.LogMsg(LogLevel.Info, "Host:" + hosts[i].Name + ", has been elapsed:" + elapsedMs + " without receiving an Annunciation.");
 
                             lock (SyncRoot)
                             {

@@ -105,7 +105,7 @@ namespace Velledex.FoundationFieldbus {
         /// </summary>
         public void Close()
         {
-            this.Close(1, "");
+            this.Close(FdaConnection.USER_INITIATED_CLOSE, "");
         }
 
         /// <summary>
@@ -156,13 +156,12 @@ namespace Velledex.FoundationFieldbus {
 
                 try
                 {
-                    FdaMsg response = LiveListUpdater.SendFdaMsg(this.conn, msg, 120000, out success);
-                    return response;
+                    return LiveListUpdater.SendFdaMsg(this.conn, msg, 120000, out success);
                 }
                 catch (IOException e)
                 {
                     Logger.LogMsg(LogLevel.Error, "Session send message has IOException:" + e.Message);
-                    Close(2, e.Message);
+                    Close(FdaConnection.SERVER_INITIATED_CLOSE, e.Message);
                 }
                 catch (SocketException e)
                 {
@@ -171,11 +170,11 @@ namespace Velledex.FoundationFieldbus {
                     // if socket is closed, then closed reason is user initiated.
                     if ((e.ErrorCode == 995) || (e.ErrorCode == 10004))  //995 ERROR_OPERATION_ABORTED, 10004 WSAEINTR - (closed socket).
                     {
-                        Close(1, "User initiated close");
+                        Close(FdaConnection.USER_INITIATED_CLOSE, "User initiated close");
                     }
                     else
                     {
-                        Close(4, e.Message);
+                        Close(FdaConnection.UNKNOWN, e.Message);
                     }
                 }                
             }
@@ -201,13 +200,12 @@ namespace Velledex.FoundationFieldbus {
 
                 try
                 {
-                    FdaMsg response = LiveListUpdater.SendFdaMsg(this.conn, msg, msgRsp, out success);
-                    return response;
+                    return LiveListUpdater.SendFdaMsg(this.conn, msg, msgRsp, out success);
                 }
                 catch (IOException e)
                 {
                     Logger.LogMsg(LogLevel.Error, "Session send message with FdaResponse has IOException:" + e.Message);
-                    Close(2, e.Message);
+                    Close(FdaConnection.SERVER_INITIATED_CLOSE, e.Message);
                 }
                 catch (SocketException e)
                 {
@@ -216,11 +214,11 @@ namespace Velledex.FoundationFieldbus {
                     // if socket is closed, then closed reason is user initiated.
                     if ((e.ErrorCode == 995) || (e.ErrorCode == 10004))  //995 ERROR_OPERATION_ABORTED, 10004 WSAEINTR - (closed socket).
                     {
-                        Close(1, "User initiated close");
+                        Close(FdaConnection.USER_INITIATED_CLOSE, "User initiated close");
                     }
                     else
                     {
-                        Close(3, e.Message);
+                        Close(FdaConnection.BAD_PROTOCOL_CLOSE, e.Message);
                     }
                 }
             }
@@ -276,7 +274,7 @@ namespace Velledex.FoundationFieldbus {
 
             this.abortVfds(closeDetail);
 
-            if (reason != 1)
+            if (reason != FdaConnection.USER_INITIATED_CLOSE)
                 FMSServices.Instance.closeSessionNotify(closeReason, closeDetail, this.Name);
         }
 
