@@ -587,7 +587,7 @@ namespace Velledex.FoundationFieldbus
 
                                     if (pos != -1)
                                     {
-                                        liveHosts[pos].started = now;
+                                        liveHosts[pos].lastAnnunciation = now;
                                     }
                                 }
                                 else
@@ -629,13 +629,13 @@ namespace Velledex.FoundationFieldbus
         {
             public String Name;
             public uint hseRepeatTime;
-            public long started;
+            public long lastAnnunciation;
 
-            public HostStatus(String name, uint hseRepeatTime, long started)
+            public HostStatus(String name, uint hseRepeatTime, long lastAnnunciation)
             {
                 Name = name;
                 this.hseRepeatTime = hseRepeatTime;
-                this.started = started;
+                this.lastAnnunciation = lastAnnunciation;
             }
         }
 
@@ -708,7 +708,7 @@ namespace Velledex.FoundationFieldbus
                         if (!IsStartServices)
                             break;
 
-                        long elapsedMs = (now - hosts[i].started) / TimeSpan.TicksPerMillisecond;
+                        long elapsedMs = (now - hosts[i].lastAnnunciation) / TimeSpan.TicksPerMillisecond;
                         if (hosts[i].hseRepeatTime * staleLimit < elapsedMs) // not receive it in x seconds
                         {
                             Logger.LogMsg(LogLevel.Info, "Host:" + hosts[i].Name + ", has been elapsed:" + elapsedMs + " without receiving an Annunciation.");
