@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Threading;
 
 namespace Velledex.FoundationFieldbus
 {
@@ -312,6 +313,9 @@ namespace Velledex.FoundationFieldbus
 
         #region Aborts
 
+        // Both run on the FDA reader thread, which must not wait for the device's lock: a call may hold it
+        // while it waits for a reply that only this thread delivers. The device is notified from the thread pool.
+
         /// <summary>
         /// An FMS Abort from the server for this VFD.
         /// </summary>
@@ -325,7 +329,7 @@ namespace Velledex.FoundationFieldbus
             Session session = FindSession();
             if (session != null)
                 session.RemoveVfd(this);
-            device.abortNotify(Name, false, abort.Identifier, abort.Reason, abort.Detail);
+            ThreadPool.QueueUserWorkItem(delegate { device.abortNotify(Name, false, abort.Identifier, abort.Reason, abort.Detail); });
         }
 
         /// <summary>
@@ -334,7 +338,7 @@ namespace Velledex.FoundationFieldbus
         internal void Abort(int reason, int identifier, string detail)
         {
             open = false;
-            device.abortNotify(Name, true, identifier, reason, detail);
+            ThreadPool.QueueUserWorkItem(delegate { device.abortNotify(Name, true, identifier, reason, detail); });
         }
 
         #endregion

@@ -43,6 +43,9 @@ namespace Velledex.FoundationFieldbus.Tests
         [Fact]
         public void TagAndAddressAreClearedAndTheLiveListShowsIt()
         {
+            // Blocks read: the host aborts the open FB VFD when the address changes, while ClearAddress waits for replies.
+            Assert.NotEmpty(Tt.FbapVfd.Children);
+            Tt.Address = 0x21;
             Tt.ClearAddress();
             Assert.True(TtIs("TT-102", a => a >= 0xF8 && a <= 0xFB));
             Tt.ClearPdTag();
