@@ -170,7 +170,7 @@ namespace Velledex.FoundationFieldbus
 
         if ( x != null )
         {
-          if ( ( index == this.index ) && ( subindex == 0 ) )
+          if ( ( index == 0 ) && ( subindex == 0 ) )
           {
             try
             {

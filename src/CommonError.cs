@@ -53,7 +53,7 @@ namespace Velledex.FoundationFieldbus
         {
             get
             {
-                return Encoding.UTF8.GetString(descr).Trim();
+                return Encoding.UTF8.GetString(descr).Trim(' ', '\0');
             }
         }
 

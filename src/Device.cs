@@ -85,7 +85,7 @@ namespace Velledex.FoundationFieldbus
             this.m_deviceId = sma.DeviceId;
 
             if ((((IFdaDevice)this).LinkId == 0) || (Address == 0)) 
-                throw new ArgumentException(String.Format("Can not create Device from Annuncication message, FDA Address (hex): 0x{0:X2}", sma.getFdaAddress().ToString())); 
+                throw new ArgumentException(String.Format("Can not create Device from Annuncication message, FDA Address (hex): 0x{0:X2}", sma.getFdaAddress())); 
         }
 
             /// <summary>
@@ -316,6 +316,9 @@ namespace Velledex.FoundationFieldbus
 
             lock (SyncRoot)
 			{
+                if (vfds != null)
+                    return vfds;
+
                 Vfd mib = new Vfd(this, "Bogus MIB VFD Tag", 0);
                 bool bStatus = false;
 
@@ -375,8 +378,9 @@ namespace Velledex.FoundationFieldbus
                 }
                 if (bStatus)
                     return vfds;
-                else
-                    return null;
+                RemoveAllChildren();
+                vfds = null;
+                return null;
 			}
         }
 
@@ -826,9 +830,11 @@ namespace Velledex.FoundationFieldbus
             {
                 waitCount++;
                 WaitForDevice(devID, pdTag, bDefaultAddress, nodeAddress);
+                waitCount = 0;
             }
             else
             {
+                waitCount = 0;
                 throw new ArgumentException(string.Format("Device {0} with device ID {1} failed to come back live due to timeout.", pdTag, devID));
             }
         }

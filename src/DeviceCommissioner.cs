@@ -299,6 +299,7 @@ namespace Velledex.FoundationFieldbus
             {
                 waitCount++;
                 WaitForDevice(devID, pdTag, bDefaultAddress, nodeAddress);
+                waitCount = 0;
             }
             else
             {

@@ -62,6 +62,7 @@ namespace Velledex.FoundationFieldbus
 			devType		= signature.DeviceId;
 			devRev		= signature.DeviceRevision;
 			ddRev		= signature.DescriptionRevision;
+			mfgName		= signature.mfgName;
 		}
 
 		/// <summary>

@@ -70,7 +70,7 @@ namespace Velledex.FoundationFieldbus
         [SecurityPermissionAttribute(SecurityAction.Demand, SerializationFormatter = true)]
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
-            info.AddValue("Duplicate Names", Duplicates, Duplicates.GetType());
+            info.AddValue("Duplicate Names", Duplicates, typeof(ReadOnlyCollection<Node>));
             base.GetObjectData(info, context);
         }
     }

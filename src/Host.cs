@@ -39,7 +39,7 @@ namespace Velledex.FoundationFieldbus
 
             if (((IFdaDevice)this).LinkId != 0 || Address != 0)
             {
-                throw new ArgumentException(String.Format("Can not create host from Annunciation message, fda: 0x{0:X2}.", sma.getFdaAddress().ToString()));
+                throw new ArgumentException(String.Format("Can not create host from Annunciation message, fda: 0x{0:X2}.", sma.getFdaAddress()));
             }
 
             m_hseRepeatTime = sma.HseRepeatTime;

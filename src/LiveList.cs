@@ -507,11 +507,11 @@ internal static class LiveListUpdater
                 {
                     Logger.LogMsg(LogLevel.Error, "LiveList Updater failed to update Segment: " + child.Name +
                         ". FieldbusException: " + e.Message);
-                    Device device = seg.FindDevice(arr[i]);
+                    Device device = child.FindDevice(arr[i]);
                     if (device != null)
                     {
                         UpdateDevice(device, ChangeType.Deleted);
-                        seg.RemoveChild(device);
+                        child.RemoveChild(device);
                     }
                 }
                 if (send && annMsg != null)

@@ -122,6 +122,9 @@ namespace Velledex.FoundationFieldbus
             {
                 lock (SyncRoot)
                 {
+                    if (bStartServices)
+                        return;
+
                     Logger.LogMsg(LogLevel.Info, "SMServices is creating a connection to listen HSE annunciation messages");                   
 
                     bool findValidIpAddr = false;
@@ -687,11 +690,11 @@ namespace Velledex.FoundationFieldbus
         {
             if (IsStartServices)
             {
-                if (hostsStateTimer == null || hostsStateTimer.Enabled == false)
-                    return;
-
                 lock (SyncRoot)
                 {
+                    if (hostsStateTimer == null || hostsStateTimer.Enabled == false)
+                        return;
+
                     hostsStateTimer.Enabled = false; // prevent overlapped.
                 }
 

@@ -117,8 +117,7 @@ namespace Velledex.FoundationFieldbus
                     CmdResult result = Cfg770.SetNodeAddress(this.SerialNumber, value);
                     if (!result.IsSuccess)
                     {
-                        if (result.Description != null)
-                            throw new FieldbusException("Failed to set Segment Address, error: " + result.Description);
+                        throw new FieldbusException("Failed to set Segment Address, error: " + result.Description);
                     }
                     m_node = (byte)value;
                 }
@@ -148,7 +147,7 @@ namespace Velledex.FoundationFieldbus
                         LocalDeviceInfo info = GetDeviceInfo();
                         if (info.ErrorDescription != null)
                         {
-                            return info.ErrorDescription;
+                            throw new FieldbusException(info.ErrorDescription);
                         }
                     }
                     return m_serialNumber;
@@ -397,6 +396,7 @@ namespace Velledex.FoundationFieldbus
                 if (!((Host)this.Parent).IsLocal)
                 {
                     deviceId = "";
+                    return deviceId;
                 }
 
                 try

@@ -46,7 +46,15 @@ namespace Velledex.FoundationFieldbus
 
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); // 1991-095 allow multiple FMS sessions from Charon
 
-            socket.Connect(endpoint);
+            try
+            {
+                socket.Connect(endpoint);
+            }
+            catch (SocketException)
+            {
+                socket.Close();
+                throw;
+            }
 
             ipAddress = endpoint.Address.ToString();
 
@@ -88,7 +96,12 @@ namespace Velledex.FoundationFieldbus
             catch (ProtocolException e)
             {
                 Logger.LogMsg(LogLevel.Error, "FdaConnection receive message has ProtocolException. Error:" + e.Message);
-                return null;
+                lock (SyncRoot)
+                {
+                    if (socket == null)
+                        return null; // closed here: the reader stops
+                }
+                throw; // the host closed the connection, or sent a bad header
             }
         }
 
@@ -119,10 +132,13 @@ namespace Velledex.FoundationFieldbus
                 byte[] sendData = new byte[msg.MsgLength];
                 bReader.Read(sendData, 0, sendData.Length);
 
-                if (socket != null)
+                lock (SyncRoot)
                 {
-                    socket.Send(sendData);
-                } 
+                    if (socket != null)
+                    {
+                        socket.Send(sendData);
+                    }
+                }
             }
             catch (ObjectDisposedException e)
             {

@@ -30,9 +30,9 @@ namespace Velledex.FoundationFieldbus
         /// </summary>
         public UdpFdaConnection(String IpAddr, Int32 port, IFdaConnListener listener):base(listener, false)
         {
-            socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-
             IPAddress ip = IPAddress.Parse(IpAddr);
+
+            socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             bool isLoopback = IPAddress.IsLoopback(ip);
             EndPoint endpoint = null;
 
@@ -146,9 +146,12 @@ namespace Velledex.FoundationFieldbus
 
                 EndPoint destination = new IPEndPoint(msg.Address, msg.Port);
 
-                if (socket != null)
+                lock (SyncRoot)
                 {
-                    socket.SendTo(sendData, destination);
+                    if (socket != null)
+                    {
+                        socket.SendTo(sendData, destination);
+                    }
                 }
             }
             finally

@@ -99,6 +99,7 @@ namespace Velledex.FoundationFieldbus
         /// </summary>
         private void ReadBlocks()
         {
+            RemoveAllChildren();
             Open();
             byte[] dir = Read(new Od(GetOd(0, false, false), false).getFirstIndexSOD(), 0);
             BlockType[] types = { BlockType.Resource, BlockType.Transducer, BlockType.Function };

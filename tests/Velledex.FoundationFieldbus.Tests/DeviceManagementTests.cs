@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using Xunit;
 
 namespace Velledex.FoundationFieldbus.Tests
@@ -64,6 +66,7 @@ namespace Velledex.FoundationFieldbus.Tests
             Assert.Throws<ArgumentException>(() => Tt.Name = "");
             Assert.Throws<ArgumentException>(() => Tt.SetAddress(0x05));
             Assert.Throws<ArgumentException>(() => Tt.Address = 0xFC);
+            new BinaryFormatter().Serialize(new MemoryStream(), new FieldbusDuplicateNameException("TT-102 is already in use in a Device."));
         }
     }
 }

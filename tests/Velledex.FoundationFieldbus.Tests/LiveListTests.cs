@@ -46,6 +46,18 @@ namespace Velledex.FoundationFieldbus.Tests
         }
 
         [Fact]
+        public void HostThatClosesItsSessionIsDeletedWithItsChildrenAndItsDevicesAreReadAgainWhenItIsBack()
+        {
+            Assert.NotEmpty(HseFixture.Device(HseFixture.PtId).FbapVfd.Children);
+            hse.ClearEvents();
+            hse.Server.Stop();
+            hse.Server.Start();
+            Assert.True(HseFixture.Until(() => ReportedAll(ChangeType.Deleted), 30));
+            Assert.True(hse.WaitForDevices());
+            Assert.NotEmpty(HseFixture.Device(HseFixture.PtId).FbapVfd.Children);
+        }
+
+        [Fact]
         public void HostThatStopsAnnouncingIsDeletedWithItsChildrenAfterThreeRepeatTimes()
         {
             hse.ClearEvents();

@@ -115,6 +115,7 @@ namespace Velledex.FoundationFieldbus.Tests
             Assert.Equal(alertKey, rb.ReadFromIndex(rb.DirectoryIndex + 4));
             Assert.Equal(62, rb.ReadFromIndex(rb.DirectoryIndex).Length);
             Assert.Throws<NotSupportedException>(() => rb.WriteToIndex(rb.DirectoryIndex + 2, new byte[123]));
+            Assert.EndsWith("no object", Assert.Throws<FieldbusException>(() => rb.ReadFromIndex(9999)).Message, StringComparison.Ordinal);
         }
 
         [Fact]

@@ -88,6 +88,8 @@ namespace Velledex.FoundationFieldbus.Tests
             Assert.Equal(0x564544, signature.ManufacturerId);
             Assert.Equal(1, signature.DeviceId);
             Assert.Equal("564544/0001/0101", signature.ToString());
+            signature.ManufacturerName = "Velledex";
+            Assert.Equal("Velledex", new DeviceSignature(signature).ManufacturerName);
         }
 
         [Fact]
