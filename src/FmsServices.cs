@@ -158,6 +158,7 @@ namespace Velledex.FoundationFieldbus
 
         public void closeSessionNotify(int reason, string detail, string pdTag)
         {
+            bool closed = false;
             lock (SyncRoot)
             {
                 if (Sessions.Count > 0)
@@ -174,12 +175,15 @@ namespace Velledex.FoundationFieldbus
                             {
                                 Sessions.Remove(tempSessions[i]);
                                 tempSessions[i] = null;
-                                Fieldbus.Instance.FdaSessionClosed(reason, detail, pdTag);
+                                closed = true;
                             }
                         }
                     }
                 }
             }
+            // Fieldbus.Dispose holds Fieldbus' lock while it closes FMSServices: notify it outside this lock.
+            if (closed)
+                Fieldbus.Instance.FdaSessionClosed(reason, detail, pdTag);
 
         }
 
